@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using Autodesk.Revit.DB.ExtensibleStorage;
+using Valbevel.RalraVia.Utils;
+
+namespace Valbevel.RalraVia.Model
+{
+    [Serializable]
+    public class CostInfo : IEntityElement
+    {
+        private const string _binaryDataFieldName = "BinaryData";
+
+        public double Direct { get; set; }
+        public double Salary { get; set; }
+        public double Machine { get; set; }
+        public double Machinist { get; set; }
+        public double Material { get; set; }
+
+        public Guid SchemaGuid
+        {
+            get
+            {
+                return NormsSchemaRepository.GetSchemaGuid(GetType(), -1);
+            }
+        }
+
+        public CostInfo()
+        { }
+
+        public CostInfo(Entity entity)
+        {
+            if (!UpdateFromExtensibleStorage(entity))
+                throw new Exception("Attempt to create CostInfo from invalid entity");
+        }
+
+        public Entity CreateExtensibleStorage()
+        {
+            Schema schema = GetOrCreateSchema(-1); //last version
+            if (schema == null)
+                return null;
+
+            Entity entity = new Entity(schema);
+            Field fieldBD = schema.GetField(_binaryDataFieldName);
+
+            entity.Set(fieldBD, ObjectToBinary(this));
+
+            return entity;
+        }
+
+        public bool UpdateFromExtensibleStorage(Entity entity)
+        {
+            if (entity == null || !entity.IsValid())
+            {
+                return false;
+            }
+
+            int entityVersion = NormsSchemaRepository.GetVersion(GetType(), entity.SchemaGUID);
+            if (entityVersion < 0)
+                return false;
+
+            Schema schema = GetOrCreateSchema(entityVersion);
+            if (schema == null)
+                return false;
+            
+            IList<byte> binaryData = entity.Get<IList<byte>>(schema.GetField(_binaryDataFieldName));
+            CostInfo other = BinaryToObject(binaryData) as CostInfo;
+            if (other == null)
+                throw new Exception("Attempt to create CostInfo from invalid binary data");
+
+            CopyFrom(other);
+
+            return true;
+        }
+
+        public static Schema GetOrCreateSchema(int version = -1)
+        {
+            if (version < 0)
+                version = NormsSchemaRepository.CurrentVersion;
+
+            Schema schema = NormsSchemaRepository.GetSchema(typeof(CostInfo), version);
+
+            if (schema == null)
+            {
+                SchemaBuilder schemaBuilder = new SchemaBuilder(NormsSchemaRepository.GetSchemaGuid(typeof(CostInfo), version));
+
+                schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
+                schemaBuilder.SetWriteAccessLevel(AccessLevel.Vendor);
+                schemaBuilder.SetVendorId("VALBEVEL");
+                schemaBuilder.SetSchemaName(@"CostInfo");
+
+                FieldBuilder fbBinaryData = schemaBuilder.AddArrayField(_binaryDataFieldName, typeof(byte));
+                fbBinaryData.SetDocumentation("Поправка");
+
+                schema = schemaBuilder.Finish();
+            }
+
+            return schema;
+        }
+
+
+        private IList<byte> ObjectToBinary(object obj)
+        {
+            if (obj == null)
+                return null;
+
+            var bf = new BinaryFormatter();
+            var ms = new MemoryStream();
+            bf.Serialize(ms, obj);
+
+            return ms.ToArray();
+        }
+
+        private object BinaryToObject(IList<byte> bytes)
+        {
+            object result = null;
+
+            try
+            {
+                var dataStream = new MemoryStream();
+                string entityName = @"Valbevel.RalraVia.Model.CostInfo";
+                var binFormatter = new BinaryFormatter()
+                {
+                    Binder = new EntityDeserializationBinder(entityName)
+                };
+                dataStream.Write(bytes.ToArray(), 0, bytes.Count);
+                dataStream.Seek(0, SeekOrigin.Begin);
+                result = binFormatter.Deserialize(dataStream);
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorException("CostInfo.BinaryToObject", ex);
+            }
+
+            return result;
+        }
+
+        private void CopyFrom(CostInfo other)
+        {
+            if (other == null)
+                return;
+            Direct = other.Direct;
+            Salary = other.Salary;
+            Machine = other.Machine;
+            Machinist = other.Machinist;
+            Material = other.Material;
+        }
+    }
+}
