@@ -1,0 +1,365 @@
+// Stand-in for the host program's API (namespace Autodesk.Revit.DB): not the real product.
+// It keeps elements, parameters and transactions in memory so the add-in's code can run on it.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB.ExtensibleStorage;
+
+namespace Autodesk.Revit.DB
+{
+    public class ElementId : IComparable<ElementId>, IEquatable<ElementId>
+    {
+        public static readonly ElementId InvalidElementId = new ElementId(-1);
+        public ElementId(int id) { IntegerValue = id; }
+        public ElementId(BuiltInCategory id) { IntegerValue = (int)id; }
+        public ElementId(BuiltInParameter id) { IntegerValue = (int)id; }
+        public int IntegerValue { get; }
+        public int CompareTo(ElementId other) => IntegerValue.CompareTo(other?.IntegerValue ?? int.MinValue);
+        public bool Equals(ElementId other) => !(other is null) && other.IntegerValue == IntegerValue;
+        public override bool Equals(object obj) => Equals(obj as ElementId);
+        public override int GetHashCode() => IntegerValue;
+        public override string ToString() => IntegerValue.ToString();
+        public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+    }
+
+    public abstract class APIObject { public virtual bool IsReadOnly => false; }
+
+    public class Element : IDisposable
+    {
+        internal readonly Dictionary<Guid, Entity> Entities = new Dictionary<Guid, Entity>();
+        internal readonly List<Parameter> ParameterList = new List<Parameter>();
+        public Element(Document document) { Document = document; }
+        public Document Document { get; internal set; }
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public string UniqueId => Document?.UniqueIdPrefix + "-" + Id.IntegerValue.ToString("x8");
+        public virtual string Name { get; set; } = string.Empty;
+        public Category Category { get; set; }
+        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+        public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+        public bool ViewSpecific { get; set; }
+        public bool IsValidObject => Document != null && Document.Contains(Id);
+        public ParameterSet Parameters => new ParameterSet(ParameterList);
+        /// <summary>Material id to area and volume, as the host computes them from geometry.</summary>
+        public Dictionary<ElementId, double[]> MaterialQuantities { get; } = new Dictionary<ElementId, double[]>();
+        public Dictionary<ElementId, double> PaintedMaterialAreas { get; } = new Dictionary<ElementId, double>();
+
+        public ElementId GetTypeId() => TypeId;
+        public Parameter get_Parameter(BuiltInParameter bip) => ParameterList.FirstOrDefault(p => p.BuiltIn == bip);
+        public Parameter get_Parameter(Guid guid) => ParameterList.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+        public Parameter get_Parameter(Definition definition) => ParameterList.FirstOrDefault(p => p.Definition == definition || p.Definition.Name == definition?.Name);
+        public Parameter LookupParameter(string name) => ParameterList.FirstOrDefault(p => p.Definition.Name == name);
+        public IList<Parameter> GetParameters(string name) => ParameterList.Where(p => p.Definition.Name == name).ToList();
+
+        /// <summary>Adds a parameter to the element (what the host does when it loads a family or binds a parameter).</summary>
+        public Parameter AddParameter(string name, StorageType storage, ParameterType type = ParameterType.Text, BuiltInParameter builtIn = BuiltInParameter.INVALID, Guid? guid = null)
+        {
+            var p = new Parameter(this, new InternalDefinition(name, type, builtIn), storage, guid);
+            ParameterList.Add(p);
+            return p;
+        }
+
+        public Entity GetEntity(Schema schema)
+        {
+            if (schema == null) throw new ArgumentNullException(nameof(schema));
+            return Entities.TryGetValue(schema.GUID, out var e) ? new Entity(e) : new Entity();
+        }
+        public void SetEntity(Entity entity)
+        {
+            Document?.RequireTransaction();
+            Entities[entity.SchemaGUID] = new Entity(entity);
+            Document?.MarkModified(Id);
+        }
+        public bool DeleteEntity(Schema schema)
+        {
+            Document?.RequireTransaction();
+            var removed = Entities.Remove(schema.GUID);
+            if (removed) Document?.MarkModified(Id);
+            return removed;
+        }
+        public IList<Guid> GetEntitySchemaGuids() => Entities.Keys.ToList();
+
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) =>
+            returnPaintMaterials ? PaintedMaterialAreas.Keys.ToList() : MaterialQuantities.Keys.ToList();
+        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) =>
+            usePaintMaterial ? (PaintedMaterialAreas.TryGetValue(materialId, out var a) ? a : 0)
+                             : (MaterialQuantities.TryGetValue(materialId, out var q) ? q[0] : 0);
+        public double GetMaterialVolume(ElementId materialId) => MaterialQuantities.TryGetValue(materialId, out var q) ? q[1] : 0;
+
+        public static ChangeType GetChangeTypeAny() => ChangeType.Any;
+        public static ChangeType GetChangeTypeElementAddition() => ChangeType.Addition;
+        public static ChangeType GetChangeTypeElementDeletion() => ChangeType.Deletion;
+        public static ChangeType GetChangeTypeParameter(ElementId id) => ChangeType.Any;
+        public void Dispose() { }
+    }
+
+    public enum ChangeType { Any, Addition, Deletion }
+
+    public class ElementType : Element
+    {
+        public ElementType(Document document) : base(document) { }
+        public string FamilyName { get; set; } = string.Empty;
+    }
+
+    public class FamilySymbol : ElementType
+    {
+        public FamilySymbol(Document document) : base(document) { }
+    }
+
+    public class HostObjAttributes : ElementType
+    {
+        public HostObjAttributes(Document document) : base(document) { }
+        public CompoundStructure Structure { get; set; }
+        public CompoundStructure GetCompoundStructure() => Structure;
+    }
+
+    public class WallType : HostObjAttributes { public WallType(Document d) : base(d) { } }
+    public class FloorType : HostObjAttributes { public FloorType(Document d) : base(d) { } }
+    public class RoofType : HostObjAttributes { public RoofType(Document d) : base(d) { } }
+    public class CeilingType : HostObjAttributes { public CeilingType(Document d) : base(d) { } }
+
+    public class CompoundStructure
+    {
+        private readonly List<CompoundStructureLayer> _layers;
+        public CompoundStructure(IEnumerable<CompoundStructureLayer> layers) { _layers = layers.ToList(); }
+        public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
+        public int LayerCount => _layers.Count;
+        public double GetLayerWidth(int layerIdx) => _layers[layerIdx].Width;
+    }
+
+    public class CompoundStructureLayer
+    {
+        public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
+        { Width = width; Function = function; MaterialId = materialId; }
+        public int LayerId { get; set; }
+        public double Width { get; set; }
+        public MaterialFunctionAssignment Function { get; set; }
+        public ElementId MaterialId { get; set; }
+    }
+
+    public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
+
+    public class HostObject : Element { public HostObject(Document d) : base(d) { } }
+    public class Wall : HostObject
+    {
+        public Wall(Document d) : base(d) { }
+        public bool IsStackedWall { get; set; }
+        public List<ElementId> StackedWallMemberIds { get; } = new List<ElementId>();
+        public IList<ElementId> GetStackedWallMemberIds() => StackedWallMemberIds.ToList();
+        public WallType WallType => Document.GetElement(TypeId) as WallType;
+    }
+    public class Floor : HostObject { public Floor(Document d) : base(d) { } }
+    public class RoofBase : HostObject { public RoofBase(Document d) : base(d) { } }
+    public class Ceiling : HostObject { public Ceiling(Document d) : base(d) { } }
+
+    public class FamilyInstance : Element
+    {
+        public FamilyInstance(Document d) : base(d) { }
+        public FamilySymbol Symbol => Document.GetElement(TypeId) as FamilySymbol;
+        public Element Host { get; set; }
+        public FamilyInstance SuperComponent { get; set; }
+        public ICollection<ElementId> SubComponentIds { get; } = new List<ElementId>();
+        public ICollection<ElementId> GetSubComponentIds() => SubComponentIds.ToList();
+        public Architecture.Room Room { get; set; }
+        public Architecture.Room FromRoom { get; set; }
+        public Architecture.Room ToRoom { get; set; }
+        public Architecture.Room get_Room(Phase phase) => Room;
+        public Architecture.Room get_FromRoom(Phase phase) => FromRoom;
+        public Architecture.Room get_ToRoom(Phase phase) => ToRoom;
+    }
+
+    public class Material : Element
+    {
+        public Material(Document d) : base(d) { }
+        public string MaterialClass { get; set; } = string.Empty;
+    }
+
+    public class Level : Element
+    {
+        public Level(Document d) : base(d) { }
+        public double Elevation { get; set; }
+    }
+
+    public class Phase : Element { public Phase(Document d) : base(d) { } }
+
+    public class SharedParameterElement : Element
+    {
+        public SharedParameterElement(Document d) : base(d) { }
+        public Guid GuidValue { get; set; }
+        public InternalDefinition GetDefinition() => new InternalDefinition(Name, ParameterType.Text, BuiltInParameter.INVALID);
+    }
+
+    public class ParameterElement : Element { public ParameterElement(Document d) : base(d) { } }
+
+    public class AssemblyInstance : Element { public AssemblyInstance(Document d) : base(d) { } }
+    public class Group : Element { public Group(Document d) : base(d) { } }
+    public class View : Element { public View(Document d) : base(d) { } }
+
+    public enum StorageType { None, Integer, Double, String, ElementId }
+
+    public abstract class Definition
+    {
+        public string Name { get; protected set; }
+        public ParameterType ParameterType { get; protected set; }
+        public UnitType UnitType => ParameterType.ToUnitType();
+        public BuiltInParameterGroup ParameterGroup { get; set; } = BuiltInParameterGroup.PG_DATA;
+    }
+
+    public class InternalDefinition : Definition
+    {
+        public InternalDefinition(string name, ParameterType type, BuiltInParameter builtIn)
+        { Name = name; ParameterType = type; BuiltInParameter = builtIn; }
+        public BuiltInParameter BuiltInParameter { get; }
+    }
+
+    public class ExternalDefinition : Definition
+    {
+        public ExternalDefinition(string name, ParameterType type, Guid guid) { Name = name; ParameterType = type; GUID = guid; }
+        public Guid GUID { get; }
+    }
+
+    public class Parameter
+    {
+        private object _value;
+        internal Parameter(Element element, Definition definition, StorageType storage, Guid? guid)
+        {
+            Element = element; Definition = definition; StorageType = storage;
+            IsShared = guid.HasValue; GUID = guid ?? Guid.Empty;
+            _value = storage == StorageType.String ? null : storage == StorageType.ElementId ? (object)ElementId.InvalidElementId
+                   : storage == StorageType.Double ? (object)0.0 : 0;
+        }
+        public Element Element { get; }
+        public Definition Definition { get; }
+        public StorageType StorageType { get; }
+        public bool IsShared { get; }
+        public Guid GUID { get; }
+        public bool IsReadOnly { get; set; }
+        public bool HasValue { get; private set; }
+        public ElementId Id => new ElementId((Definition as InternalDefinition)?.BuiltInParameter is BuiltInParameter b && b != BuiltInParameter.INVALID ? (int)b : Math.Abs(Definition.Name.GetHashCode() % 100000) + 1000000);
+        internal BuiltInParameter BuiltIn => (Definition as InternalDefinition)?.BuiltInParameter ?? BuiltInParameter.INVALID;
+
+        public string AsString() => StorageType == StorageType.String ? (string)_value : null;
+        public double AsDouble() => StorageType == StorageType.Double ? (double)_value : 0;
+        public int AsInteger() => StorageType == StorageType.Integer ? (int)_value : 0;
+        public ElementId AsElementId() => StorageType == StorageType.ElementId ? (ElementId)_value : ElementId.InvalidElementId;
+        public string AsValueString()
+        {
+            switch (StorageType)
+            {
+                case StorageType.Double: return UnitUtils.ConvertFromInternalUnits(AsDouble(), ParameterType.ToUnitType().DefaultDisplayUnit()).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+                case StorageType.Integer: return AsInteger().ToString();
+                case StorageType.ElementId: return Element?.Document?.GetElement(AsElementId())?.Name;
+                default: return AsString();
+            }
+        }
+
+        public bool Set(string value) => SetValue(StorageType.String, value);
+        public bool Set(double value) => SetValue(StorageType.Double, value);
+        public bool Set(int value) => SetValue(StorageType.Integer, value);
+        public bool Set(ElementId value) => SetValue(StorageType.ElementId, value);
+        private ParameterType ParameterType => Definition.ParameterType;
+
+        private bool SetValue(StorageType storage, object value)
+        {
+            if (storage != StorageType || IsReadOnly)
+                throw new InvalidOperationException($"Parameter '{Definition.Name}' cannot take this value.");
+            Element?.Document?.RequireTransaction();
+            _value = value;
+            HasValue = true;
+            Element?.Document?.MarkModified(Element.Id);
+            return true;
+        }
+    }
+
+    public class ParameterSet : IEnumerable<Parameter>
+    {
+        private readonly List<Parameter> _items;
+        internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ElementSet : IEnumerable
+    {
+        private readonly List<Element> _items = new List<Element>();
+        public void Insert(Element element) => _items.Add(element);
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class Category
+    {
+        public Category(BuiltInCategory builtIn, string name, CategoryType type = CategoryType.Model)
+        { Id = new ElementId(builtIn); Name = name; CategoryType = type; }
+        public ElementId Id { get; }
+        public string Name { get; }
+        public CategoryType CategoryType { get; }
+        public bool AllowsBoundParameters { get; set; } = true;
+        public Category Parent { get; set; }
+        public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories[categoryId];
+        public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories[(BuiltInCategory)categoryId.IntegerValue];
+    }
+
+    public class CategoryNameMap : IEnumerable
+    {
+        public IEnumerator GetEnumerator() { yield break; }
+        public int Size => 0;
+    }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+
+    public class Categories : IEnumerable
+    {
+        private readonly List<Category> _items = new List<Category>();
+        public void Add(Category category) => _items.Add(category);
+        public Category this[BuiltInCategory id] => _items.FirstOrDefault(c => c.Id.IntegerValue == (int)id);
+        public Category this[string name] => _items.FirstOrDefault(c => c.Name == name);
+        public int Size => _items.Count;
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class CategorySet : IEnumerable
+    {
+        private readonly List<Category> _items = new List<Category>();
+        public bool Insert(Category category) { if (_items.Contains(category)) return false; _items.Add(category); return true; }
+        public bool Contains(Category category) => _items.Contains(category);
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class Settings
+    {
+        public Categories Categories { get; } = new Categories();
+    }
+
+    public class XYZ
+    {
+        public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; } public double Y { get; } public double Z { get; }
+    }
+
+    public class Reference
+    {
+        public Reference(Element element) { ElementId = element.Id; }
+        public ElementId ElementId { get; }
+    }
+
+    public class Face { public double Area { get; set; } public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId; }
+
+    public class AddInId
+    {
+        public AddInId(Guid id) { Guid = id; }
+        public Guid Guid { get; }
+        public Guid GetGUID() => Guid;
+    }
+
+    public class ProjectInfo : Element { public ProjectInfo(Document d) : base(d) { } }
+}
