@@ -238,7 +238,7 @@ namespace Autodesk.Revit.DB
         public Guid GUID { get; }
         public bool IsReadOnly { get; set; }
         public bool HasValue { get; private set; }
-        public ElementId Id => new ElementId((Definition as InternalDefinition)?.BuiltInParameter is BuiltInParameter b && b != BuiltInParameter.INVALID ? (int)b : Math.Abs(Definition.Name.GetHashCode() % 100000) + 1000000);
+        public ElementId Id => BuiltIn != BuiltInParameter.INVALID ? new ElementId(BuiltIn) : new ElementId(Math.Abs(Definition.Name.GetHashCode() % 100000) + 1000000);
         internal BuiltInParameter BuiltIn => (Definition as InternalDefinition)?.BuiltInParameter ?? BuiltInParameter.INVALID;
 
         public string AsString() => StorageType == StorageType.String ? (string)_value : null;

@@ -93,7 +93,6 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document _document;
-        private Dictionary<ElementId, Element> _snapshotDeleted;
 
         public Transaction(Document document) : this(document, null) { }
         public Transaction(Document document, string name) { _document = document; Name = name; }
@@ -244,7 +243,7 @@ namespace Autodesk.Revit.DB
             _elements = _elements.Where(e => !(e is ElementType));
         }
 
-        public FilteredElementCollector WherePasses(ElementFilter filter) { var f = filter; _elements = _elements.Where(f.PassesFilter); return this; }
+        public FilteredElementCollector WherePasses(ElementFilter filter) { _elements = _elements.Where(filter.PassesFilter); return this; }
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
         public FilteredElementCollector OfCategoryId(ElementId category) => WherePasses(new ElementCategoryFilter(category));

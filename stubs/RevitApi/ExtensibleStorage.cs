@@ -109,7 +109,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool IsValid() => Schema != null;
         public bool IsValidObject => true;
 
-        private Field Check(Field field, Type type, bool withUnits)
+        private Field Check(Field field, bool withUnits)
         {
             if (Schema == null) throw new Exceptions.InvalidOperationException("The entity is not valid.");
             if (field == null || field.Schema.GUID != Schema.GUID)
@@ -119,12 +119,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             return field;
         }
 
-        public void Set<T>(Field field, T value) => _values[Check(field, typeof(T), false).FieldName] = value;
+        public void Set<T>(Field field, T value) => _values[Check(field, false).FieldName] = value;
         public void Set<T>(string fieldName, T value) => Set(Schema.GetField(fieldName), value);
-        public void Set<T>(Field field, T value, DisplayUnitType unit) => _values[Check(field, typeof(T), true).FieldName] = value;
-        public T Get<T>(Field field) => Read<T>(Check(field, typeof(T), false));
+        public void Set<T>(Field field, T value, DisplayUnitType unit) => _values[Check(field, true).FieldName] = value;
+        public T Get<T>(Field field) => Read<T>(Check(field, false));
         public T Get<T>(string fieldName) => Get<T>(Schema.GetField(fieldName));
-        public T Get<T>(Field field, DisplayUnitType unit) => Read<T>(Check(field, typeof(T), true));
+        public T Get<T>(Field field, DisplayUnitType unit) => Read<T>(Check(field, true));
         public void Clear(Field field) => _values.Remove(field.FieldName);
 
         private T Read<T>(Field field)
