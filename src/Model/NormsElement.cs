@@ -584,7 +584,7 @@ namespace Valbevel.RalraVia.Model
         /// <summary>
         /// Returns null whenever element-level Params is null, even if the layer holds the name.
         /// </summary>
-        public NormsParameter FindUserParameter(string paramName, int layerId)
+        public NormsParameter FindUserParameter(string paramName, int layerId = -1)
         {
             if (string.IsNullOrWhiteSpace(paramName) || Params == null)
                 return null;

@@ -14,7 +14,7 @@ namespace Valbevel.RalraVia.Utils
         /// Вместо вызова статического метода класса Convert используется метод TryParse
         /// Это позволяет убрать поп-апы при импорте cfg файлов, содержащих числа с запятой.
         /// </summary>
-        public static bool ToDouble(string sValue, out double value)
+        public static bool ToDouble(this string sValue, out double value)
         {
             string s = sValue;
             string ds = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;

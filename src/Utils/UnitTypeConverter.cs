@@ -9,7 +9,7 @@ namespace Valbevel.RalraVia.Utils
         /// </summary>
         /// <param name="unType"> Ед. измерения в формате DisplayUnitType параметра</param>
         /// <returns> Аббревиатура ед. измерения</returns>
-        public static string ConvertUnitTypeToString(DisplayUnitType unType)
+        public static string ConvertUnitTypeToString(this DisplayUnitType unType)
         {
             switch (unType)
             {
@@ -98,7 +98,7 @@ namespace Valbevel.RalraVia.Utils
         /// <param name="sourceValue">Значение в ед. измерения парамерта </param>
         /// <param name="unit">Строка с ед. измерения</param>
         /// <returns>Значение в формате double во внутренних ед. измерениях</returns>
-        public static double ConvertUserParameterToBase(double sourceValue, string unit)
+        public static double ConvertUserParameterToBase(this double sourceValue, string unit)
         {
             DisplayUnitType unType = ConvertStringToUnitType(unit);
             if (unType == DisplayUnitType.DUT_CUSTOM || unType == DisplayUnitType.DUT_UNDEFINED)
@@ -156,7 +156,7 @@ namespace Valbevel.RalraVia.Utils
             }
         }
 
-        public static double ConvertParameterFromInternalUnitsToBase(double val, ParameterType parType)
+        public static double ConvertParameterFromInternalUnitsToBase(this double val, ParameterType parType)
         {
             DisplayUnitType dispType = GetBaseUnitType(parType);
             if (dispType == DisplayUnitType.DUT_UNDEFINED)
@@ -280,7 +280,7 @@ namespace Valbevel.RalraVia.Utils
         /// </summary>
         /// <param name="unitString">Строка с ед. измерением</param>
         /// <returns>Параметр в формате Revit'a</returns>
-        public static ParameterType GetParameterTypeFromUnitString(string unitString)
+        public static ParameterType GetParameterTypeFromUnitString(this string unitString)
         {
             switch (unitString)
             {

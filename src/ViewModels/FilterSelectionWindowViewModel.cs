@@ -608,7 +608,7 @@ namespace Valbevel.RalraVia.ViewModels
                 category = _revitDoc.GetElement(id).Category;
                 if (category == null)
                     continue;
-                if (!XmlDocumentCreator.IsLoadIgnoredCategory(category, withAxes: false))
+                if (!XmlDocumentCreator.IsLoadIgnoredCategory(category, checkDisabled: false))
                 {
                     categoryFullName = category.FullName();
                     categoryNames.Add(categoryFullName);

@@ -86,5 +86,21 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Mechanical { public class Duct : MEPCurve { public Duct(Document d) : base(d) { } } }
 namespace Autodesk.Revit.DB.Plumbing { public class Pipe : MEPCurve { public Pipe(Document d) : base(d) { } } }
 namespace Autodesk.Revit.DB.Electrical { public class CableTray : MEPCurve { public CableTray(Document d) : base(d) { } } }
-namespace Autodesk.Revit.DB.Structure { public class Rebar : Element { public Rebar(Document d) : base(d) { } } }
+namespace Autodesk.Revit.DB.Structure
+{
+    /// <summary>Reinforcement elements name the element that hosts them.</summary>
+    public abstract class HostedReinforcement : Element
+    {
+        protected HostedReinforcement(Document d) : base(d) { }
+        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
+        public ElementId GetHostId() => HostId;
+    }
+    public class Rebar : HostedReinforcement { public Rebar(Document d) : base(d) { } }
+    public class RebarInSystem : HostedReinforcement { public RebarInSystem(Document d) : base(d) { } }
+    public class RebarContainer : HostedReinforcement { public RebarContainer(Document d) : base(d) { } }
+    public class AreaReinforcement : HostedReinforcement { public AreaReinforcement(Document d) : base(d) { } }
+    public class PathReinforcement : HostedReinforcement { public PathReinforcement(Document d) : base(d) { } }
+    public class FabricArea : HostedReinforcement { public FabricArea(Document d) : base(d) { } }
+    public class FabricSheet : HostedReinforcement { public FabricSheet(Document d) : base(d) { } }
+}
 namespace Autodesk.Revit.DB { public class MEPCurve : Element { public MEPCurve(Document d) : base(d) { } } }

@@ -48,6 +48,9 @@ namespace Autodesk.Revit.DB
         public Dictionary<ElementId, double> PaintedMaterialAreas { get; } = new Dictionary<ElementId, double>();
 
         public ElementId GetTypeId() => TypeId;
+        /// <summary>Solids of the element, as the host would compute them from its shape.</summary>
+        public List<GeometryObject> Geometry { get; } = new List<GeometryObject>();
+        public GeometryElement get_Geometry(Options options) => new GeometryElement(Geometry);
         public Parameter get_Parameter(BuiltInParameter bip) => ParameterList.FirstOrDefault(p => p.BuiltIn == bip);
         public Parameter get_Parameter(Guid guid) => ParameterList.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter get_Parameter(Definition definition) => ParameterList.FirstOrDefault(p => p.Definition == definition || p.Definition.Name == definition?.Name);
@@ -194,9 +197,38 @@ namespace Autodesk.Revit.DB
 
     public class ParameterElement : Element { public ParameterElement(Document d) : base(d) { } }
 
-    public class AssemblyInstance : Element { public AssemblyInstance(Document d) : base(d) { } }
-    public class Group : Element { public Group(Document d) : base(d) { } }
-    public class View : Element { public View(Document d) : base(d) { } }
+    public class AssemblyInstance : Element
+    {
+        public AssemblyInstance(Document d) : base(d) { }
+        public ICollection<ElementId> GetMemberIds() => Document.Elements.Where(e => e.AssemblyInstanceId == Id).Select(e => e.Id).ToList();
+    }
+    public class Group : Element
+    {
+        public Group(Document d) : base(d) { }
+        public ICollection<ElementId> GetMemberIds() => Document.Elements.Where(e => e.GroupId == Id).Select(e => e.Id).ToList();
+    }
+    public class WallFoundation : Element { public WallFoundation(Document d) : base(d) { } public ElementId WallId { get; set; } = ElementId.InvalidElementId; }
+
+    public class ElementLevelFilter : ElementFilter
+    {
+        private readonly ElementId _levelId;
+        public ElementLevelFilter(ElementId levelId) { _levelId = levelId; }
+        public override bool PassesFilter(Element element) => element != null && element.LevelId == _levelId;
+    }
+    public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements, WorksharingDisplay }
+
+    public class View : Element
+    {
+        public View(Document d) : base(d) { }
+        /// <summary>Elements the view shows alone for now; empty when nothing is isolated.</summary>
+        public ICollection<ElementId> IsolatedElementIds { get; private set; } = new List<ElementId>();
+        public bool IsTemplate { get; set; }
+        public void IsolateElementsTemporary(ICollection<ElementId> ids) => IsolatedElementIds = ids.ToList();
+        public void DisableTemporaryViewMode(TemporaryViewMode mode)
+        {
+            if (mode == TemporaryViewMode.TemporaryHideIsolate) IsolatedElementIds = new List<ElementId>();
+        }
+    }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
@@ -238,6 +270,8 @@ namespace Autodesk.Revit.DB
         public Guid GUID { get; }
         public bool IsReadOnly { get; set; }
         public bool HasValue { get; private set; }
+        public DisplayUnitType DisplayUnitType => ParameterType.ToUnitType().DefaultDisplayUnit();
+        public bool HasDisplayUnitType() => StorageType == StorageType.Double && ParameterType.ToUnitType() != UnitType.UT_Undefined;
         public ElementId Id => BuiltIn != BuiltInParameter.INVALID ? new ElementId(BuiltIn) : new ElementId(Math.Abs(Definition.Name.GetHashCode() % 100000) + 1000000);
         internal BuiltInParameter BuiltIn => (Definition as InternalDefinition)?.BuiltInParameter ?? BuiltInParameter.INVALID;
 
@@ -303,8 +337,11 @@ namespace Autodesk.Revit.DB
         public bool AllowsBoundParameters { get; set; } = true;
         public Category Parent { get; set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
-        public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories[categoryId];
-        public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories[(BuiltInCategory)categoryId.IntegerValue];
+        public Material Material { get; set; }
+        public bool CanAddSubcategory { get; set; }
+        public bool HasMaterialQuantities { get; set; }
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
+        public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.get_Item((BuiltInCategory)categoryId.IntegerValue);
     }
 
     public class CategoryNameMap : IEnumerable
@@ -319,8 +356,11 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> _items = new List<Category>();
         public void Add(Category category) => _items.Add(category);
-        public Category this[BuiltInCategory id] => _items.FirstOrDefault(c => c.Id.IntegerValue == (int)id);
+        [System.Runtime.CompilerServices.IndexerName("Entry")]
         public Category this[string name] => _items.FirstOrDefault(c => c.Name == name);
+        [System.Runtime.CompilerServices.IndexerName("Entry")]
+        public Category this[BuiltInCategory id] => get_Item(id);
+        public Category get_Item(BuiltInCategory id) => _items.FirstOrDefault(c => c.Id.IntegerValue == (int)id);
         public int Size => _items.Count;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -352,7 +392,33 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; }
     }
 
-    public class Face { public double Area { get; set; } public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId; }
+    public class Face
+    {
+        public double Area { get; set; }
+        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>Paint the user put on the face; InvalidElementId when unpainted.</summary>
+        public ElementId PaintMaterialId { get; set; } = ElementId.InvalidElementId;
+        public List<Face> Regions { get; } = new List<Face>();
+        public bool HasRegions => Regions.Count > 0;
+        public IList<Face> GetRegions() => Regions.ToList();
+    }
+
+    public class Options { }
+
+    public abstract class GeometryObject { }
+
+    public class Solid : GeometryObject
+    {
+        public List<Face> Faces { get; } = new List<Face>();
+    }
+
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    {
+        private readonly List<GeometryObject> _objects;
+        public GeometryElement(IEnumerable<GeometryObject> objects) { _objects = objects.ToList(); }
+        public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
 
     public class AddInId
     {

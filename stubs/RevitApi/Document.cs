@@ -42,6 +42,10 @@ namespace Autodesk.Revit.DB
         public Units Units { get; set; } = new Units();
         public Units GetUnits() => Units;
         public IEnumerable<Element> Elements => _elements.Values;
+        public View ActiveView { get; set; }
+        public IEnumerable<Phase> Phases => _elements.Values.OfType<Phase>();
+        public bool IsPainted(ElementId elementId, Face face) => face.PaintMaterialId != ElementId.InvalidElementId;
+        public ElementId GetPaintedMaterial(ElementId elementId, Face face) => face.PaintMaterialId;
 
         /// <summary>Puts an element into the model (what the host does when a user draws or loads one).</summary>
         public T AddElement<T>(T element, int id = 0) where T : Element
@@ -196,12 +200,6 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => (element is ElementType) != _inverted;
     }
 
-    public class ExtensibleStorageFilter : ElementFilter
-    {
-        private readonly Guid _schemaGuid;
-        public ExtensibleStorageFilter(Guid schemaGuid) { _schemaGuid = schemaGuid; }
-        public override bool PassesFilter(Element element) => element != null && element.Entities.ContainsKey(_schemaGuid);
-    }
 
     public class LogicalOrFilter : ElementFilter
     {

@@ -138,4 +138,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             return default(T);
         }
     }
+
+    public class ExtensibleStorageFilter : ElementFilter
+    {
+        private readonly Guid _schemaGuid;
+        public ExtensibleStorageFilter(Guid schemaGuid) { _schemaGuid = schemaGuid; }
+        public override bool PassesFilter(Element element) => element != null && element.Entities.ContainsKey(_schemaGuid);
+    }
 }

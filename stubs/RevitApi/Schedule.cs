@@ -78,7 +78,11 @@ namespace Autodesk.Revit.DB
         public ScheduleField AddField(ScheduleFieldType type, ElementId parameterId) => AddField(new SchedulableField(type, parameterId));
         public void RemoveField(ScheduleFieldId id) => _fields.RemoveAll(f => f.FieldId.Equals(id));
         public IList<SchedulableField> SchedulableFields { get; } = new List<SchedulableField>();
-        public IList<SchedulableField> GetSchedulableFields() => SchedulableFields.ToList();
+        internal ViewSchedule Owner { get; set; }
+        /// <summary>The listed fields, and one for each shared parameter that the scheduled elements carry.</summary>
+        public IList<SchedulableField> GetSchedulableFields() => SchedulableFields.Concat(
+            (Owner?.Rows() ?? new List<Element>()).SelectMany(e => e.Parameters).Where(p => p.IsShared).GroupBy(p => p.GUID)
+                .Select(g => new SchedulableField(ScheduleFieldType.Instance, g.First().Id) { Name = g.First().Definition.Name })).ToList();
         public int GetSortGroupFieldCount() => _sortGroup.Count;
         public ScheduleSortGroupField GetSortGroupField(int index) => _sortGroup[index];
         public IList<ScheduleSortGroupField> GetSortGroupFields() => _sortGroup.ToList();
@@ -104,7 +108,7 @@ namespace Autodesk.Revit.DB
 
     public class ViewSchedule : View
     {
-        public ViewSchedule(Document d) : base(d) { }
+        public ViewSchedule(Document d) : base(d) { Definition.Owner = this; }
         public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
         public bool IsTitleblockRevisionSchedule { get; set; }
         public bool IsInternalKeynoteSchedule { get; set; }

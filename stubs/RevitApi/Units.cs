@@ -157,6 +157,7 @@ namespace Autodesk.Revit.DB
         public bool UseDefault { get; set; }
         public DisplayUnitType DisplayUnits { get; set; } = DisplayUnitType.DUT_GENERAL;
         public double Accuracy { get; set; } = 0.01;
+        public bool IsValidAccuracy(double accuracy) => accuracy > 0 && accuracy <= 1;
         public UnitSymbolType UnitSymbol { get; set; } = UnitSymbolType.UST_NONE;
         public bool UseDigitGrouping { get; set; }
         public bool SuppressTrailingZeros { get; set; }
