@@ -83,7 +83,7 @@ namespace Valbevel.RalraVia.Model
         /// True only when Norms holds exactly one norm and that norm is the ignored-element marker;
         /// every other case yields false.
         /// </summary>
-        public bool IsIgnored => Norms != null && Norms.Count == 1 ? Norms[0].IsIgnoredElement : IsNewlyAdded = false;        
+        public bool IsIgnored => Norms != null && Norms.Count == 1 ? Norms[0].IsIgnoredElement : false;
         public bool HasNorms => Norms != null && Norms.Count > 0;
         public bool HasLayers => Layers != null && Layers.Count > 0;
         /// <summary>

@@ -16,6 +16,10 @@ namespace Valbevel.RalraVia.Utils
 {
     public static class Tools
     {
+        /// <summary>
+        /// The same tab name as ExternalApplication.NormsTabName.
+        /// </summary>
+        public const string TabName = "Сметная информация";
         public const string NormsPanelName = "Сметные нормы";
         public const string WarningPanelName = "Предупреждения";
         public const string ModePanelName = "Режим просмотра";
@@ -30,33 +34,48 @@ namespace Valbevel.RalraVia.Utils
         /// </summary>
         public static void BuildUI(UIControlledApplication application, Assembly assembly, Type resourcesType)
         {
-            string tabName = ExternalApplication.NormsTabName;
+            string tabName = TabName;
             application.CreateRibbonTab(tabName);
 
-            List<Type> commands = assembly.GetTypes()
-                .Where(t => typeof(IExternalCommand).IsAssignableFrom(t) && !t.IsAbstract)
+            List<Type> commands = LoadableTypes(assembly)
+                .Where(t => !t.IsAbstract && t.GetInterfaces().Contains(typeof(IExternalCommand)))
                 .OrderBy(t => t.Name).ToList();
 
             RibbonPanel normsPanel = application.CreateRibbonPanel(tabName, NormsPanelName);
+            PushButton normsPanelButton = null;
             foreach (Type command in commands.Where(c => !_changeWarningCommands.Concat(_reexportWarningCommands).Concat(_modeCommands).Contains(c.Name)))
             {
                 var button = (PushButton)normsPanel.AddItem(CreateButtonData(command, assembly));
-                if (command.Name == nameof(NormsPanelVisibilityCommand))
-                    ExternalApplication.NormsPanelButton = button;
+                if (command.Name == "NormsPanelVisibilityCommand")
+                    normsPanelButton = button;
             }
 
             RibbonPanel warningPanel = application.CreateRibbonPanel(tabName, WarningPanelName);
-            ExternalApplication.ChangeWarningPulldown = AddPulldown(warningPanel, "ChangeWarning", "Изменения", commands, _changeWarningCommands, assembly);
-            ExternalApplication.ReexportWarningPulldown = AddPulldown(warningPanel, "ReexportWarning", "Требуется выгрузка", commands, _reexportWarningCommands, assembly);
+            PulldownButton changeWarning = AddPulldown(warningPanel, "ChangeWarning", "Изменения", commands, _changeWarningCommands, assembly);
+            PulldownButton reexportWarning = AddPulldown(warningPanel, "ReexportWarning", "Требуется выгрузка", commands, _reexportWarningCommands, assembly);
 
             RibbonPanel modePanel = application.CreateRibbonPanel(tabName, ModePanelName);
+            PushButton exitViewModeButton = null;
             foreach (Type command in commands.Where(c => _modeCommands.Contains(c.Name)))
             {
                 var button = (PushButton)modePanel.AddItem(CreateButtonData(command, assembly));
-                if (command.Name == nameof(ExitModeViewCommand))
-                    ExternalApplication.ExitViewModeButton = button;
+                if (command.Name == "ExitModeViewCommand")
+                    exitViewModeButton = button;
             }
 
+            HandOn(normsPanelButton, warningPanel, changeWarning, reexportWarning, modePanel, exitViewModeButton);
+        }
+
+        /// <summary>
+        /// Gives ExternalApplication the panels and buttons it shows, hides and relabels.
+        /// </summary>
+        private static void HandOn(PushButton normsPanelButton, RibbonPanel warningPanel, PulldownButton changeWarning,
+            PulldownButton reexportWarning, RibbonPanel modePanel, PushButton exitViewModeButton)
+        {
+            ExternalApplication.NormsPanelButton = normsPanelButton;
+            ExternalApplication.ChangeWarningPulldown = changeWarning;
+            ExternalApplication.ReexportWarningPulldown = reexportWarning;
+            ExternalApplication.ExitViewModeButton = exitViewModeButton;
             ExternalApplication.ContextWarningPanel = warningPanel;
             ExternalApplication.ContextModePanel = modePanel;
         }
@@ -68,6 +87,21 @@ namespace Valbevel.RalraVia.Utils
             foreach (Type command in commands.Where(c => names.Contains(c.Name)))
                 pulldown.AddPushButton(CreateButtonData(command, assembly));
             return pulldown;
+        }
+
+        /// <summary>
+        /// The assembly's types; those that cannot load, as on a runtime without WPF, are left out.
+        /// </summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(t => t != null);
+            }
         }
 
         private static PushButtonData CreateButtonData(Type command, Assembly assembly)

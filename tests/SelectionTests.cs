@@ -1,0 +1,67 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using NUnit.Framework;
+using Valbevel.RalraVia.Model;
+
+namespace Valbevel.RalraVia.Tests
+{
+    public class SelectionTests
+    {
+        [Test]
+        public void SelectsElementsWithAndWithoutNormsThenClears()
+        {
+            using (var model = new TestModel())
+            {
+                Wall withNorms = model.AddWall(5);
+                Wall withoutNorms = model.AddWall(4);
+                model.Run(() => withNorms.SetEntity(NormsStorageTests.FullNormsElement(withNorms).CreateExtensibleStorage()));
+
+                CollectionAssert.AreEqual(new[] { withNorms.Id }, SelectionModel.SelectElementsNorms(model.UIDocument, true, false));
+                CollectionAssert.AreEqual(new[] { withNorms.Id }, model.UIDocument.Selection.GetElementIds());
+                CollectionAssert.AreEqual(new[] { withoutNorms.Id }, SelectionModel.SelectElementsNorms(model.UIDocument, false, false));
+                Assert.IsTrue(SelectionModel.HaveElementsNorms(model.Document, false));
+
+                Assert.AreEqual(Result.Succeeded, model.RunCommand("SelectionClearCommand"));
+                CollectionAssert.IsEmpty(model.UIDocument.Selection.GetElementIds());
+            }
+        }
+
+        [Test]
+        public void IgnoredElementIsNeitherChangedNorToReset()
+        {
+            using (var model = new TestModel())
+            {
+                Wall wall = model.AddWall(5);
+                var normsElement = new NormsElement { ParentElementId = wall.UniqueId, IsChanged = true };
+                normsElement.SetAsIgnoredElement();
+                model.Run(() => wall.SetEntity(normsElement.CreateExtensibleStorage()));
+
+                CollectionAssert.AreEqual(new[] { wall.Id }, SelectionModel.SelectIgnoredElements(model.UIDocument));
+                CollectionAssert.IsEmpty(SelectionModel.GetChangedElementIds(model.Document));
+                CollectionAssert.IsEmpty(SelectionModel.GetNeededToResetNormsElementIds(model.Document));
+            }
+        }
+
+        [Test]
+        public void IsolationCoversActiveViewOrAllViewsAndIsCancelled()
+        {
+            using (var model = new TestModel())
+            {
+                Wall wall = model.AddWall(5);
+                View active = model.Document.AddElement(new View(model.Document));
+                View other = model.Document.AddElement(new View(model.Document));
+                model.Document.ActiveView = active;
+
+                SelectionModel.SetIsolateElements(model.Document, new[] { wall.Id }, true);
+                CollectionAssert.AreEqual(new[] { wall.Id }, active.IsolatedElementIds);
+                CollectionAssert.IsEmpty(other.IsolatedElementIds);
+
+                SelectionModel.SetIsolateElements(model.Document, new[] { wall.Id }, false);
+                CollectionAssert.AreEqual(new[] { wall.Id }, other.IsolatedElementIds);
+
+                SelectionModel.CancelIsolateElements(model.Document);
+                CollectionAssert.IsEmpty(active.IsolatedElementIds);
+            }
+        }
+    }
+}
