@@ -63,5 +63,24 @@ namespace Valbevel.RalraVia.Tests
                 CollectionAssert.IsEmpty(active.IsolatedElementIds);
             }
         }
+
+        [Test]
+        public void WatcherRaisesOnceForEachNewSelection()
+        {
+            using (var model = new TestModel())
+            {
+                Wall wall = model.AddWall(5);
+                var watcher = new SelectionChangedWatcher(new UIControlledApplication(model.Application));
+                int raised = 0;
+                watcher.SelectionChanged += (sender, args) => raised++;
+
+                model.UIDocument.Selection.SetElementIds(new[] { wall.Id });
+                UIControlledApplication.RaiseIdling(model.UIApplication);
+                UIControlledApplication.RaiseIdling(model.UIApplication);
+
+                Assert.AreEqual(1, raised);
+                CollectionAssert.AreEqual(new[] { wall.Id }, watcher.Selection);
+            }
+        }
     }
 }
