@@ -17,6 +17,7 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Valbevel.RalraVia.Enumerations;
 using Valbevel.RalraVia.RevitExtensions;
+using Valbevel.RalraVia.Utils;
 
 namespace Valbevel.RalraVia.Model
 {
@@ -51,7 +52,7 @@ namespace Valbevel.RalraVia.Model
         public static IEnumerable<Element> GetAllNormsElements(Document doc)
         {
             return new FilteredElementCollector(doc)
-                .WherePasses(new ExtensibleStorageFilter(NormsSchemaRepositoryGuid)).ToList();
+                .WherePasses(new ExtensibleStorageFilter(NormsSchemaRepository.GetSchemaGuid())).ToList();
         }
 
         public static ICollection<ElementId> GetAllNormsElementIds(Document doc)
@@ -217,8 +218,6 @@ namespace Valbevel.RalraVia.Model
         }
 
         #endregion
-
-        private static Guid NormsSchemaRepositoryGuid => Utils.NormsSchemaRepository.GetSchemaGuid();
 
         private static ICollection<ElementId> GetNormsElementIds(Document doc, Func<NormsElement, bool> condition)
         {
