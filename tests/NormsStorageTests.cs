@@ -57,6 +57,24 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Test]
+        public void NewDocumentUpgradedAsOnOpenTakesNorms()
+        {
+            using (var model = new TestModel())
+            {
+                // NormsUpgrader shows WPF message boxes, which Mono cannot load, so its settings step
+                // for a document with no add-in data is taken here; the norms step that follows must
+                // still read "no norms version" and only stamp the current one.
+                model.Document.UpgradeSettings();
+                Assert.AreEqual(-1, model.Document.GetNormsVersion());
+
+                Wall wall = model.AddWall(5);
+                model.Run(() => wall.SetEntity(new NormsElement { ParentElementId = wall.UniqueId, EstimateNo = "7" }.CreateExtensibleStorage()));
+
+                Assert.AreEqual("7", wall.GetNormsElement().EstimateNo);
+            }
+        }
+
+        [Test]
         public void EntityOfUnknownSchemaIsRefused()
         {
             using (var model = new TestModel())

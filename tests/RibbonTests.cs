@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Windows;
 using NUnit.Framework;
@@ -32,6 +33,20 @@ namespace Valbevel.RalraVia.Tests
                 Assert.AreEqual(commandCount, PushButton.ByCommandId.Keys.Count(k => k.StartsWith("CustomCtrl_%CustomCtrl_%Сметная информация%")));
                 Assert.IsNotNull(RevitCommandId.LookupCommandId("CustomCtrl_%CustomCtrl_%Сметная информация%Сметные нормы%NormsSetCommand"));
                 Assert.IsNotNull(RevitCommandId.LookupCommandId("CustomCtrl_%CustomCtrl_%Сметная информация%Режим просмотра%ExitModeViewCommand"));
+
+                // The host asks each button's availability class; a locked add-in answers "not available".
+                PushButton button = PushButton.ByCommandId["CustomCtrl_%CustomCtrl_%Сметная информация%Сметные нормы%NormsSetCommand"];
+                var availability = (IExternalCommandAvailability)Activator.CreateInstance(assembly.GetType(button.AvailabilityClassName, true));
+                CommandAvailabilityLocker.Lock();
+                try
+                {
+                    Assert.IsFalse(availability.IsCommandAvailable(model.UIApplication, new CategorySet()));
+                }
+                finally
+                {
+                    CommandAvailabilityLocker.UnLock();
+                }
+                Assert.IsTrue(availability.IsCommandAvailable(model.UIApplication, new CategorySet()));
             }
         }
     }

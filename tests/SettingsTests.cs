@@ -83,5 +83,21 @@ namespace Valbevel.RalraVia.Tests
                 Assert.AreEqual(id, model.Document.GetOrCreateDocumentId());
             }
         }
+
+        [Test]
+        public void ProjectParameterIsBoundToModelElementsOutsideATransaction()
+        {
+            using (var model = new TestModel())
+            {
+                Wall wall = model.AddWall(5);
+                model.Application.SharedParametersFilename = "user.txt";
+
+                System.Guid guid = model.Document.CreateNewProjectParameterT("Guid", BuiltInParameterGroup.PG_DATA);
+
+                model.Run(() => wall.get_Parameter(guid).Set(wall.UniqueId));
+                Assert.AreEqual(wall.UniqueId, wall.get_Parameter(guid).AsString());
+                Assert.AreEqual("user.txt", model.Application.SharedParametersFilename);
+            }
+        }
     }
 }

@@ -119,7 +119,7 @@ namespace Valbevel.RalraVia.Model
         public static IEnumerable<Element> GetElementsWithSharedParameter(Document doc, ElementId paramId, string paramName)
         {
             return new FilteredElementCollector(doc).WhereElementIsNotElementType()
-                .Where(e => e.Parameters.Any(p => p.Id == paramId || p.Definition.Name == paramName)).ToList();
+                .Where(e => e.Parameters.Cast<Parameter>().Any(p => p.Id == paramId || p.Definition.Name == paramName)).ToList();
         }
 
         /// <summary>

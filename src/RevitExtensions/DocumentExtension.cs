@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
@@ -108,6 +109,7 @@ namespace Valbevel.RalraVia.RevitExtensions
                     element.DeleteEntity(Schema.Lookup(guid));
                 Schema schema = GetOrCreateSchema(version);
                 Entity entity = new Entity(schema);
+                SetField(entity, schema, "NormsVersion", -1);
                 foreach (var pair in values)
                     SetField(entity, schema, pair.Key, pair.Value);
                 element.SetEntity(entity);
@@ -155,19 +157,35 @@ namespace Valbevel.RalraVia.RevitExtensions
         }
 
         /// <summary>
-        /// Makes a text project parameter under a new shared GUID and binds it to every model
-        /// element of the document.
+        /// Makes a text shared parameter under a new GUID in a temporary shared parameter file
+        /// and binds it to every model category that takes bound parameters, in a transaction of
+        /// its own where the caller has none open. The application's shared parameter file is
+        /// restored afterwards.
         /// </summary>
         public static ExternalDefinition CreateNewProjectParameter(this Document doc, string name, BuiltInParameterGroup group)
         {
-            var definition = new ExternalDefinition(name, ParameterType.Text, Guid.NewGuid()) { ParameterGroup = group };
-            var parameterElement = doc.AddElement(new SharedParameterElement(doc) { Name = name, GuidValue = definition.GUID });
-            foreach (Element element in new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements())
+            Autodesk.Revit.ApplicationServices.Application application = doc.Application;
+            string sharedParametersFilename = application.SharedParametersFilename;
+            string tempFile = Path.GetTempFileName();
+            try
             {
-                if (element != parameterElement && element.Category?.CategoryType == CategoryType.Model)
-                    element.AddParameter(name, StorageType.String, ParameterType.Text, BuiltInParameter.INVALID, definition.GUID);
+                application.SharedParametersFilename = tempFile;
+                DefinitionGroup definitionGroup = application.OpenSharedParameterFile().Groups.Create(name);
+                var definition = (ExternalDefinition)definitionGroup.Definitions.Create(new ExternalDefinitionCreationOptions(name, ParameterType.Text));
+                CategorySet categories = application.Create.NewCategorySet();
+                foreach (Category category in doc.Settings.Categories)
+                {
+                    if (category.AllowsBoundParameters && category.CategoryType == CategoryType.Model)
+                        categories.Insert(category);
+                }
+                Write(doc, true, holder => doc.ParameterBindings.Insert(definition, application.Create.NewInstanceBinding(categories), group));
+                return definition;
             }
-            return definition;
+            finally
+            {
+                application.SharedParametersFilename = sharedParametersFilename;
+                File.Delete(tempFile);
+            }
         }
 
         /// <summary>

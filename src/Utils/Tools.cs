@@ -4,7 +4,8 @@
  * named after its command class, so the host gives it the id
  * CustomCtrl_%CustomCtrl_%<tab>%<panel>%<ClassName> that the add-in posts commands by. The
  * panels and buttons that the add-in shows, hides or relabels later are handed to
- * ExternalApplication.
+ * ExternalApplication. Every button names CommandAvailability, which the host asks whether its
+ * command may run.
  */
 using System;
 using System.Collections.Generic;
@@ -107,7 +108,8 @@ namespace Valbevel.RalraVia.Utils
         private static PushButtonData CreateButtonData(Type command, Assembly assembly)
         {
             string text = command.Name.EndsWith("Command") ? command.Name.Substring(0, command.Name.Length - "Command".Length) : command.Name;
-            return new PushButtonData(command.Name, text, assembly.Location, command.FullName);
+            return new PushButtonData(command.Name, text, assembly.Location, command.FullName)
+                { AvailabilityClassName = typeof(CommandAvailability).FullName };
         }
     }
 }

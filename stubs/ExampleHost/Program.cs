@@ -122,7 +122,7 @@ static class Program
 
     /// <summary>Each element's parameters and the entities stored on it, as text.</summary>
     static Dictionary<ElementId, string> Snapshot(Document document) => document.Elements.ToDictionary(e => e.Id, e =>
-        string.Join("; ", e.Parameters.Select(p => $"{p.Definition.Name}={p.AsValueString()}"))
+        string.Join("; ", e.Parameters.Cast<Parameter>().Select(p => $"{p.Definition.Name}={p.AsValueString()}"))
         + " | storage: " + string.Join(",", e.GetEntitySchemaGuids().Select(g => Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(g)?.SchemaName)));
 
     static void PrintChanges(Document document, Dictionary<ElementId, string> before, Dictionary<ElementId, string> after,

@@ -17,12 +17,16 @@ namespace Autodesk.Revit.ApplicationServices
         public Creation.Application Create { get; } = new Creation.Application();
         public string SharedParametersFilename { get; set; } = string.Empty;
 
+        /// <summary>Null where SharedParametersFilename names no file; the stand-in reads no definitions from it.</summary>
+        public DefinitionFile OpenSharedParameterFile() =>
+            System.IO.File.Exists(SharedParametersFilename) ? new DefinitionFile { Filename = SharedParametersFilename } : null;
+
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
 
-        public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs());
-        public void RaiseDocumentOpened(Document document)
+        internal void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs());
+        internal void RaiseDocumentOpened(Document document)
         {
             if (!Documents.Contains(document)) Documents.Add(document);
             DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(document));
@@ -46,6 +50,7 @@ namespace Autodesk.Revit.Creation
     public class Application
     {
         public CategorySet NewCategorySet() => new CategorySet();
+        public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
     }
 }
 

@@ -30,26 +30,26 @@ namespace Autodesk.Revit.DB
     {
         internal readonly Dictionary<Guid, Entity> Entities = new Dictionary<Guid, Entity>();
         internal readonly List<Parameter> ParameterList = new List<Parameter>();
-        public Element(Document document) { Document = document; }
+        internal Element(Document document) { Document = document; }
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId => Document?.UniqueIdPrefix + "-" + Id.IntegerValue.ToString("x8");
         public virtual string Name { get; set; } = string.Empty;
-        public Category Category { get; set; }
-        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
-        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
-        public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
-        public bool ViewSpecific { get; set; }
+        public Category Category { get; internal set; }
+        internal ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+        public ElementId GroupId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId AssemblyInstanceId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
+        public bool ViewSpecific { get; internal set; }
         public bool IsValidObject => Document != null && Document.Contains(Id);
         public ParameterSet Parameters => new ParameterSet(ParameterList);
         /// <summary>Material id to area and volume, as the host computes them from geometry.</summary>
-        public Dictionary<ElementId, double[]> MaterialQuantities { get; } = new Dictionary<ElementId, double[]>();
-        public Dictionary<ElementId, double> PaintedMaterialAreas { get; } = new Dictionary<ElementId, double>();
+        internal Dictionary<ElementId, double[]> MaterialQuantities { get; } = new Dictionary<ElementId, double[]>();
+        internal Dictionary<ElementId, double> PaintedMaterialAreas { get; } = new Dictionary<ElementId, double>();
 
         public ElementId GetTypeId() => TypeId;
         /// <summary>Solids of the element, as the host would compute them from its shape.</summary>
-        public List<GeometryObject> Geometry { get; } = new List<GeometryObject>();
+        internal List<GeometryObject> Geometry { get; } = new List<GeometryObject>();
         public GeometryElement get_Geometry(Options options) => new GeometryElement(Geometry);
         public Parameter get_Parameter(BuiltInParameter bip) => ParameterList.FirstOrDefault(p => p.BuiltIn == bip);
         public Parameter get_Parameter(Guid guid) => ParameterList.FirstOrDefault(p => p.IsShared && p.GUID == guid);
@@ -58,7 +58,7 @@ namespace Autodesk.Revit.DB
         public IList<Parameter> GetParameters(string name) => ParameterList.Where(p => p.Definition.Name == name).ToList();
 
         /// <summary>Adds a parameter to the element (what the host does when it loads a family or binds a parameter).</summary>
-        public Parameter AddParameter(string name, StorageType storage, ParameterType type = ParameterType.Text, BuiltInParameter builtIn = BuiltInParameter.INVALID, Guid? guid = null)
+        internal Parameter AddParameter(string name, StorageType storage, ParameterType type = ParameterType.Text, BuiltInParameter builtIn = BuiltInParameter.INVALID, Guid? guid = null)
         {
             var p = new Parameter(this, new InternalDefinition(name, type, builtIn), storage, guid);
             ParameterList.Add(p);
@@ -115,7 +115,7 @@ namespace Autodesk.Revit.DB
     public class HostObjAttributes : ElementType
     {
         public HostObjAttributes(Document document) : base(document) { }
-        public CompoundStructure Structure { get; set; }
+        internal CompoundStructure Structure { get; set; }
         public CompoundStructure GetCompoundStructure() => Structure;
     }
 
@@ -127,7 +127,7 @@ namespace Autodesk.Revit.DB
     public class CompoundStructure
     {
         private readonly List<CompoundStructureLayer> _layers;
-        public CompoundStructure(IEnumerable<CompoundStructureLayer> layers) { _layers = layers.ToList(); }
+        internal CompoundStructure(IEnumerable<CompoundStructureLayer> layers) { _layers = layers.ToList(); }
         public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
         public int LayerCount => _layers.Count;
         public double GetLayerWidth(int layerIdx) => _layers[layerIdx].Width;
@@ -135,7 +135,7 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructureLayer
     {
-        public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
+        internal CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
         { Width = width; Function = function; MaterialId = materialId; }
         public int LayerId { get; set; }
         public double Width { get; set; }
@@ -149,8 +149,8 @@ namespace Autodesk.Revit.DB
     public class Wall : HostObject
     {
         public Wall(Document d) : base(d) { }
-        public bool IsStackedWall { get; set; }
-        public List<ElementId> StackedWallMemberIds { get; } = new List<ElementId>();
+        public bool IsStackedWall { get; internal set; }
+        internal List<ElementId> StackedWallMemberIds { get; } = new List<ElementId>();
         public IList<ElementId> GetStackedWallMemberIds() => StackedWallMemberIds.ToList();
         public WallType WallType => Document.GetElement(TypeId) as WallType;
     }
@@ -162,13 +162,13 @@ namespace Autodesk.Revit.DB
     {
         public FamilyInstance(Document d) : base(d) { }
         public FamilySymbol Symbol => Document.GetElement(TypeId) as FamilySymbol;
-        public Element Host { get; set; }
-        public FamilyInstance SuperComponent { get; set; }
-        public ICollection<ElementId> SubComponentIds { get; } = new List<ElementId>();
+        public Element Host { get; internal set; }
+        public FamilyInstance SuperComponent { get; internal set; }
+        internal ICollection<ElementId> SubComponentIds { get; } = new List<ElementId>();
         public ICollection<ElementId> GetSubComponentIds() => SubComponentIds.ToList();
-        public Architecture.Room Room { get; set; }
-        public Architecture.Room FromRoom { get; set; }
-        public Architecture.Room ToRoom { get; set; }
+        public Architecture.Room Room { get; internal set; }
+        public Architecture.Room FromRoom { get; internal set; }
+        public Architecture.Room ToRoom { get; internal set; }
         public Architecture.Room get_Room(Phase phase) => Room;
         public Architecture.Room get_FromRoom(Phase phase) => FromRoom;
         public Architecture.Room get_ToRoom(Phase phase) => ToRoom;
@@ -191,7 +191,7 @@ namespace Autodesk.Revit.DB
     public class SharedParameterElement : Element
     {
         public SharedParameterElement(Document d) : base(d) { }
-        public Guid GuidValue { get; set; }
+        public Guid GuidValue { get; internal set; }
         public InternalDefinition GetDefinition() => new InternalDefinition(Name, ParameterType.Text, BuiltInParameter.INVALID);
     }
 
@@ -221,8 +221,8 @@ namespace Autodesk.Revit.DB
     {
         public View(Document d) : base(d) { }
         /// <summary>Elements the view shows alone for now; empty when nothing is isolated.</summary>
-        public ICollection<ElementId> IsolatedElementIds { get; private set; } = new List<ElementId>();
-        public bool IsTemplate { get; set; }
+        internal ICollection<ElementId> IsolatedElementIds { get; private set; } = new List<ElementId>();
+        public bool IsTemplate { get; internal set; }
         public void IsolateElementsTemporary(ICollection<ElementId> ids) => IsolatedElementIds = ids.ToList();
         public void DisableTemporaryViewMode(TemporaryViewMode mode)
         {
@@ -242,14 +242,14 @@ namespace Autodesk.Revit.DB
 
     public class InternalDefinition : Definition
     {
-        public InternalDefinition(string name, ParameterType type, BuiltInParameter builtIn)
+        internal InternalDefinition(string name, ParameterType type, BuiltInParameter builtIn)
         { Name = name; ParameterType = type; BuiltInParameter = builtIn; }
         public BuiltInParameter BuiltInParameter { get; }
     }
 
     public class ExternalDefinition : Definition
     {
-        public ExternalDefinition(string name, ParameterType type, Guid guid) { Name = name; ParameterType = type; GUID = guid; }
+        internal ExternalDefinition(string name, ParameterType type, Guid guid) { Name = name; ParameterType = type; GUID = guid; }
         public Guid GUID { get; }
     }
 
@@ -268,7 +268,7 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public bool IsShared { get; }
         public Guid GUID { get; }
-        public bool IsReadOnly { get; set; }
+        public bool IsReadOnly { get; internal set; }
         public bool HasValue { get; private set; }
         public DisplayUnitType DisplayUnitType => ParameterType.ToUnitType().DefaultDisplayUnit();
         public bool HasDisplayUnitType() => StorageType == StorageType.Double && ParameterType.ToUnitType() != UnitType.UT_Undefined;
@@ -308,14 +308,98 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterSet : IEnumerable<Parameter>
+    public class ParameterSet : IEnumerable
     {
         private readonly List<Parameter> _items;
         internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    /// <summary>Definitions of a shared parameter file, kept in memory while it is open.</summary>
+    public class DefinitionFile
+    {
+        public string Filename { get; internal set; }
+        public DefinitionGroups Groups { get; } = new DefinitionGroups();
+    }
+
+    public class DefinitionGroups : IEnumerable
+    {
+        private readonly List<DefinitionGroup> _groups = new List<DefinitionGroup>();
+        public DefinitionGroup get_Item(string name) => _groups.FirstOrDefault(g => g.Name == name);
+        public DefinitionGroup Create(string name)
+        {
+            if (get_Item(name) != null) throw new Exceptions.ArgumentException($"Group '{name}' already exists.");
+            var group = new DefinitionGroup(name);
+            _groups.Add(group);
+            return group;
+        }
+        public IEnumerator GetEnumerator() => _groups.GetEnumerator();
+    }
+
+    public class DefinitionGroup
+    {
+        internal DefinitionGroup(string name) { Name = name; }
+        public string Name { get; }
+        public Definitions Definitions { get; } = new Definitions();
+    }
+
+    public class Definitions : IEnumerable
+    {
+        private readonly List<Definition> _definitions = new List<Definition>();
+        public Definition get_Item(string name) => _definitions.FirstOrDefault(d => d.Name == name);
+        public Definition Create(ExternalDefinitionCreationOptions options)
+        {
+            if (get_Item(options.Name) != null) throw new Exceptions.ArgumentException($"Definition '{options.Name}' already exists.");
+            var definition = new ExternalDefinition(options.Name, options.Type, options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID);
+            _definitions.Add(definition);
+            return definition;
+        }
+        public IEnumerator GetEnumerator() => _definitions.GetEnumerator();
+    }
+
+    public class ExternalDefinitionCreationOptions
+    {
+        public ExternalDefinitionCreationOptions(string name, ParameterType type) { Name = name; Type = type; }
+        public string Name { get; set; }
+        public ParameterType Type { get; set; }
+        public Guid GUID { get; set; }
+    }
+
+    public abstract class Binding { }
+    public abstract class ElementBinding : Binding
+    {
+        protected ElementBinding(CategorySet categories) { Categories = categories; }
+        public CategorySet Categories { get; set; }
+    }
+    public class InstanceBinding : ElementBinding { public InstanceBinding(CategorySet categories) : base(categories) { } }
+
+    /// <summary>The document's project parameters: inserting one puts it on every element of the bound categories.</summary>
+    public class BindingMap
+    {
+        private readonly Document _document;
+        private readonly Dictionary<Definition, Binding> _bindings = new Dictionary<Definition, Binding>();
+        internal BindingMap(Document document) { _document = document; }
+        public int Size => _bindings.Count;
+        public bool Contains(Definition definition) => _bindings.ContainsKey(definition);
+        public bool Insert(Definition key, Binding item, BuiltInParameterGroup parameterGroup)
+        {
+            _document.RequireTransaction();
+            if (_bindings.ContainsKey(key)) return false;
+            _bindings[key] = item;
+            key.ParameterGroup = parameterGroup;
+            Guid? guid = (key as ExternalDefinition)?.GUID;
+            if (guid.HasValue)
+                _document.AddElement(new SharedParameterElement(_document) { Name = key.Name, GuidValue = guid.Value });
+            var categories = ((ElementBinding)item).Categories;
+            foreach (Element element in _document.Elements.Where(e => !(e is ElementType) && e.Category != null && categories.Contains(e.Category)).ToList())
+            {
+                element.ParameterList.Add(new Parameter(element, key, StorageType.String, guid));
+                _document.MarkModified(element.Id);
+            }
+            return true;
+        }
     }
 
     public class ElementSet : IEnumerable
@@ -329,17 +413,17 @@ namespace Autodesk.Revit.DB
 
     public class Category
     {
-        public Category(BuiltInCategory builtIn, string name, CategoryType type = CategoryType.Model)
+        internal Category(BuiltInCategory builtIn, string name, CategoryType type = CategoryType.Model)
         { Id = new ElementId(builtIn); Name = name; CategoryType = type; }
         public ElementId Id { get; }
         public string Name { get; }
         public CategoryType CategoryType { get; }
-        public bool AllowsBoundParameters { get; set; } = true;
-        public Category Parent { get; set; }
+        public bool AllowsBoundParameters { get; internal set; } = true;
+        public Category Parent { get; internal set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public Material Material { get; set; }
-        public bool CanAddSubcategory { get; set; }
-        public bool HasMaterialQuantities { get; set; }
+        public bool CanAddSubcategory { get; internal set; }
+        public bool HasMaterialQuantities { get; internal set; }
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
         public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.get_Item((BuiltInCategory)categoryId.IntegerValue);
     }
@@ -355,7 +439,7 @@ namespace Autodesk.Revit.DB
     public class Categories : IEnumerable
     {
         private readonly List<Category> _items = new List<Category>();
-        public void Add(Category category) => _items.Add(category);
+        internal void Add(Category category) => _items.Add(category);
         [System.Runtime.CompilerServices.IndexerName("Entry")]
         public Category this[string name] => _items.FirstOrDefault(c => c.Name == name);
         [System.Runtime.CompilerServices.IndexerName("Entry")]
@@ -394,11 +478,11 @@ namespace Autodesk.Revit.DB
 
     public class Face
     {
-        public double Area { get; set; }
-        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+        public double Area { get; internal set; }
+        public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
         /// <summary>Paint the user put on the face; InvalidElementId when unpainted.</summary>
-        public ElementId PaintMaterialId { get; set; } = ElementId.InvalidElementId;
-        public List<Face> Regions { get; } = new List<Face>();
+        internal ElementId PaintMaterialId { get; set; } = ElementId.InvalidElementId;
+        internal List<Face> Regions { get; } = new List<Face>();
         public bool HasRegions => Regions.Count > 0;
         public IList<Face> GetRegions() => Regions.ToList();
     }

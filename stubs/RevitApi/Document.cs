@@ -19,12 +19,13 @@ namespace Autodesk.Revit.DB
         internal readonly Dictionary<ElementId, Element> Deleted = new Dictionary<ElementId, Element>();
         internal Transaction ActiveTransaction;
 
-        public Document(Application application, string pathName, string title = null)
+        internal Document(Application application, string pathName, string title = null)
         {
             Application = application;
             PathName = pathName ?? string.Empty;
             Title = title ?? System.IO.Path.GetFileNameWithoutExtension(PathName);
             UniqueIdPrefix = Guid.NewGuid().ToString();
+            ParameterBindings = new BindingMap(this);
             ProjectInformation = new ProjectInfo(this);
             AddElement(ProjectInformation);
         }
@@ -37,18 +38,19 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly => false;
         public bool IsWorkshared => false;
         public Settings Settings { get; } = new Settings();
+        public BindingMap ParameterBindings { get; private set; }
         public ProjectInfo ProjectInformation { get; }
         internal string UniqueIdPrefix { get; }
-        public Units Units { get; set; } = new Units();
+        internal Units Units { get; set; } = new Units();
         public Units GetUnits() => Units;
-        public IEnumerable<Element> Elements => _elements.Values;
-        public View ActiveView { get; set; }
+        internal IEnumerable<Element> Elements => _elements.Values;
+        public View ActiveView { get; internal set; }
         public IEnumerable<Phase> Phases => _elements.Values.OfType<Phase>();
         public bool IsPainted(ElementId elementId, Face face) => face.PaintMaterialId != ElementId.InvalidElementId;
         public ElementId GetPaintedMaterial(ElementId elementId, Face face) => face.PaintMaterialId;
 
         /// <summary>Puts an element into the model (what the host does when a user draws or loads one).</summary>
-        public T AddElement<T>(T element, int id = 0) where T : Element
+        internal T AddElement<T>(T element, int id = 0) where T : Element
         {
             element.Document = this;
             element.Id = new ElementId(id > 0 ? id : _nextId++);

@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
         internal ViewSchedule Owner { get; set; }
         /// <summary>The listed fields, and one for each shared parameter that the scheduled elements carry.</summary>
         public IList<SchedulableField> GetSchedulableFields() => SchedulableFields.Concat(
-            (Owner?.Rows() ?? new List<Element>()).SelectMany(e => e.Parameters).Where(p => p.IsShared).GroupBy(p => p.GUID)
+            (Owner?.Rows() ?? new List<Element>()).SelectMany(e => e.Parameters.Cast<Parameter>()).Where(p => p.IsShared).GroupBy(p => p.GUID)
                 .Select(g => new SchedulableField(ScheduleFieldType.Instance, g.First().Id) { Name = g.First().Definition.Name })).ToList();
         public int GetSortGroupFieldCount() => _sortGroup.Count;
         public ScheduleSortGroupField GetSortGroupField(int index) => _sortGroup[index];

@@ -26,6 +26,7 @@ namespace Autodesk.Revit.UI
     public interface IExternalCommand { Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements); }
     public interface IExternalApplication { Result OnStartup(UIControlledApplication application); Result OnShutdown(UIControlledApplication application); }
     public interface IExternalEventHandler { void Execute(UIApplication app); string GetName(); }
+    public interface IExternalCommandAvailability { bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories); }
 
     public class ExternalCommandData
     {
@@ -45,7 +46,7 @@ namespace Autodesk.Revit.UI
     {
         private static readonly Dictionary<Application, UIDocument> _active = new Dictionary<Application, UIDocument>();
         /// <summary>Commands handed to PostCommand; the host runs them once the current call returns.</summary>
-        public static readonly Queue<RevitCommandId> PostedCommands = new Queue<RevitCommandId>();
+        internal static readonly Queue<RevitCommandId> PostedCommands = new Queue<RevitCommandId>();
         public UIApplication(Application application) { Application = application; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument
@@ -77,7 +78,7 @@ namespace Autodesk.Revit.UI
         internal static readonly List<EventHandler<IdlingEventArgs>> IdlingHandlers = new List<EventHandler<IdlingEventArgs>>();
         private readonly List<RibbonPanel> _panels = new List<RibbonPanel>();
 
-        public UIControlledApplication(Application application) { ControlledApplication = new ControlledApplication(application); Application = application; }
+        internal UIControlledApplication(Application application) { ControlledApplication = new ControlledApplication(application); Application = application; }
         internal Application Application { get; }
         public ControlledApplication ControlledApplication { get; }
         public event EventHandler<IdlingEventArgs> Idling { add => IdlingHandlers.Add(value); remove => IdlingHandlers.Remove(value); }
@@ -85,7 +86,7 @@ namespace Autodesk.Revit.UI
         { add => DockablePane.VisibilityChanged += value; remove => DockablePane.VisibilityChanged -= value; }
 
         /// <summary>What the host does when it has nothing else to do.</summary>
-        public static void RaiseIdling(UIApplication sender)
+        internal static void RaiseIdling(UIApplication sender)
         {
             foreach (var handler in IdlingHandlers.ToList()) handler(sender, new IdlingEventArgs());
         }
@@ -185,6 +186,7 @@ namespace Autodesk.Revit.UI
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { AssemblyName = assemblyName; ClassName = className; }
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
+        public string AvailabilityClassName { get; set; }
     }
 
     public class PulldownButtonData : ButtonData { public PulldownButtonData(string name, string text) : base(name, text) { } }
@@ -192,10 +194,11 @@ namespace Autodesk.Revit.UI
     public class PushButton : RibbonItem
     {
         /// <summary>Every button by the id the host gives its command: CustomCtrl_%CustomCtrl_%tab%panel%name.</summary>
-        public static readonly Dictionary<string, PushButton> ByCommandId = new Dictionary<string, PushButton>();
-        internal PushButton(PushButtonData data) { Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; AssemblyName = data.AssemblyName; ClassName = data.ClassName; }
+        internal static readonly Dictionary<string, PushButton> ByCommandId = new Dictionary<string, PushButton>();
+        internal PushButton(PushButtonData data) { Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; AssemblyName = data.AssemblyName; ClassName = data.ClassName; AvailabilityClassName = data.AvailabilityClassName; }
         public string AssemblyName { get; }
         public string ClassName { get; }
+        public string AvailabilityClassName { get; set; }
     }
 
     public class PulldownButton : RibbonItem
@@ -257,7 +260,7 @@ namespace Autodesk.Revit.UI
         public void Dispose() => _pending.Remove(this);
 
         /// <summary>What the host does on its next idle moment: every raised handler runs once.</summary>
-        public static int RunPending(UIApplication app)
+        internal static int RunPending(UIApplication app)
         {
             var events = _pending.ToList();
             _pending.Clear();
@@ -270,7 +273,7 @@ namespace Autodesk.Revit.UI
 
     public static class TaskDialog
     {
-        public static Action<string, string> Shown;
+        internal static Action<string, string> Shown;
         public static TaskDialogResult Show(string title, string mainInstruction)
         {
             Console.WriteLine($"[TaskDialog] {title}: {mainInstruction}");
@@ -304,8 +307,8 @@ namespace Autodesk.Revit.UI.Selection
         private readonly Document _document;
         private List<ElementId> _ids = new List<ElementId>();
         /// <summary>The elements the user will click, in order; an empty queue means the user pressed Esc.</summary>
-        public static readonly Queue<ElementId> Picks = new Queue<ElementId>();
-        public static event EventHandler Changed;
+        internal static readonly Queue<ElementId> Picks = new Queue<ElementId>();
+        internal static event EventHandler Changed;
         internal Selection(Document document) { _document = document; }
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
         public void SetElementIds(ICollection<ElementId> ids)
