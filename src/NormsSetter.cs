@@ -2,9 +2,10 @@
  * Assigns norms through the estimate program. The chosen elements are written as an exchange
  * document into the program's temp folder, the program (its path read from the registry) is
  * started on that request and its answer file, and the process, the ids and the document's id
- * are kept in ExternalApplication while it runs. When it has written its answer, the norms in it
- * are loaded onto the elements with XmlNormsLoader. Elements that got no norms from the answer,
- * such as those without a material the program could price, are reported as not found.
+ * are kept in ExternalApplication while it runs beside the host, which shows the elements in view
+ * mode. Leaving view mode waits for the program if it still runs, loads the norms of its answer
+ * onto the elements with XmlNormsLoader and ends view mode. Elements that got no norms from the
+ * answer, such as those without a material the program could price, are reported as not found.
  */
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -32,8 +33,9 @@ namespace Valbevel.RalraVia
         }
 
         /// <summary>
-        /// With fromViewMode the program was started before, and only its answer is loaded. ids
-        /// comes back holding the elements that got norms.
+        /// Without fromViewMode the program is started and view mode entered. With it the program
+        /// was started before, and only its answer is loaded; ids comes back holding the elements
+        /// that got norms.
         /// </summary>
         public static Result SetNorms(UIDocument uiDoc, ref ICollection<ElementId> ids, bool fromViewMode)
         {
@@ -57,12 +59,19 @@ namespace Valbevel.RalraVia
                 ExternalApplication.ProcModuleSetNorms = Process.Start(new ProcessStartInfo(
                     RegistryTools.GetServerPathFromRegistry(), $"\"{requestPath}\" \"{answerPath}\"")
                     { UseShellExecute = false });
+                ExternalApplication.ActiveSelectionInViewMode = ids.ToList();
+                uiDoc.Selection.SetElementIds(ExternalApplication.ActiveSelectionInViewMode);
+                ExternalApplication.Instance.UpdatePanelsForViewMode(true);
+                return Result.Succeeded;
             }
 
-            ExternalApplication.ProcModuleSetNorms?.WaitForExit();
+            if (IsRunProcModuleSetNorms())
+                ExternalApplication.ProcModuleSetNorms.WaitForExit();
             ExternalApplication.ProcModuleSetNorms = null;
             ICollection<ElementId> requested = ExternalApplication.SelectedIdsModuleSetNorms ?? new List<ElementId>();
+            ExternalApplication.SelectedIdsModuleSetNorms = null;
             ExternalApplication.DocumentIdModuleSetNorms = string.Empty;
+            ExternalApplication.Instance.UpdatePanelsForViewMode(false);
 
             if (!File.Exists(answerPath))
                 return Result.Cancelled;
@@ -84,14 +93,12 @@ namespace Valbevel.RalraVia
         }
 
         /// <summary>
-        /// Tells the estimate program that the add-in leaves its session: a program still running
-        /// is closed.
+        /// Lets go of the estimate program when the add-in leaves its session: the program keeps
+        /// running, so what the user entered there can still be saved as XML.
         /// </summary>
         public static void SendEventsExternalApp()
         {
-            Process process = ExternalApplication.ProcModuleSetNorms;
-            if (process != null && !process.HasExited)
-                process.Kill();
+            ExternalApplication.ProcModuleSetNorms?.Dispose();
             ExternalApplication.ProcModuleSetNorms = null;
         }
 

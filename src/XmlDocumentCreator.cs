@@ -95,10 +95,11 @@ namespace Valbevel.RalraVia
             if (!forNormsExport)
             {
                 // Gathers the distinct non-blank estimate numbers stored in the norms of the
-                // selected elements, to prefill the dialog.
+                // selected elements, to prefill the dialog. An element whose norms lie only on its
+                // sub-components has no norms entry of its own and gives no number.
                 var estimateNos = SelectionModel.GetElementsNorms(revitDoc, selectedIds, true)
                     .Select(id => revitDoc.GetElement(id).GetNormsElement())
-                    .Select(e => e.EstimateNo)
+                    .Select(e => e?.EstimateNo)
                     .Where(s => !string.IsNullOrWhiteSpace(s))
                     .Distinct()
                     .ToList();

@@ -21,6 +21,8 @@ namespace Valbevel.RalraVia
             nodeDocument.AddAttribute("FileName", revitDoc.PathName);
             nodeDocument.AddAttribute("Status", XmlDocumentStatus.In.GetDescription());
             nodeDocument.AddAttribute("NormBase", revitDoc.GetNormBase());
+            nodeDocument.AddAttribute("BaseDate", revitDoc.GetBaseDate());
+            nodeDocument.AddAttribute("PriceDate", revitDoc.GetPriceDate());
             nodeDocument.AddNode("Elements");
             return xmlDoc;
         }

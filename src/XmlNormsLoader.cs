@@ -1220,22 +1220,17 @@ namespace Valbevel.RalraVia
         private List<NormFormulaParameter> GetFormulaParametersFromNormNode(XmlNode nodeNorm)
         {
             List<NormFormulaParameter> result = new List<NormFormulaParameter>();
-            var nodeResources = nodeNorm.SelectSingleNode("Resources");
-            if (nodeResources == null)
+            // Each FormulaParameters node of the norm holds one parameter's name and range.
+            foreach (XmlNode nodeParam in nodeNorm.SelectNodes("FormulaParameters"))
             {
-                return result;
-            }
-
-            foreach (XmlNode nodeRes in nodeResources.ChildNodes)
-            {
-                if (nodeNorm.NodeType != XmlNodeType.Element)
+                if (nodeParam.NodeType != XmlNodeType.Element)
                 {
                     continue;
                 }
 
                 NormFormulaParameter formulaParameter = new NormFormulaParameter();
 
-                if (!nodeNorm.TryGetAttributeValue("Name", out string normName))
+                if (!nodeParam.TryGetAttributeValue("Name", out string normName))
                 {
                     Logger.Error("XmlNormsLoader.GetFormulaParametersFromNormNode",
                         $"Не удалось получить название параметра формулы для сметной нормы");
@@ -1243,7 +1238,7 @@ namespace Valbevel.RalraVia
                 }
                 formulaParameter.Name = normName;
 
-                if (!nodeNorm.TryGetAttributeValue("MinValue", out double minValue))
+                if (!nodeParam.TryGetAttributeValue("MinValue", out double minValue))
                 {
                     Logger.Error("XmlNormsLoader.GetFormulaParametersFromNormNode",
                         $"Не удалось получить минимальное значение параметра формулы сметной нормы");
@@ -1251,7 +1246,7 @@ namespace Valbevel.RalraVia
                 }
                 formulaParameter.MinValue = minValue;
 
-                if (!nodeNorm.TryGetAttributeValue("MaxValue", out double maxValue))
+                if (!nodeParam.TryGetAttributeValue("MaxValue", out double maxValue))
                 {
                     Logger.Error("XmlNormsLoader.GetFormulaParametersFromNormNode",
                         $"Не удалось получить максимальное значение параметра формулы сметной нормы");

@@ -33,6 +33,22 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Test]
+        public void RequestCarriesTheNormBaseAndItsDates()
+        {
+            using (var model = new TestModel())
+            {
+                model.Document.SetNormBase("ГЭСН-2020");
+                model.Document.SetBaseDate("01.01.2000");
+                model.Document.SetPriceDate("01.10.2026");
+
+                XmlElement root = XmlFileCreator.CreateXmlDocument(model.Document).DocumentElement;
+
+                Assert.AreEqual(("ГЭСН-2020", "01.01.2000", "01.10.2026"),
+                    (root.GetAttribute("NormBase"), root.GetAttribute("BaseDate"), root.GetAttribute("PriceDate")));
+            }
+        }
+
+        [Test]
         public void FileOfAnotherDocumentOrStatusIsRefused()
         {
             using (var model = new TestModel())

@@ -40,6 +40,10 @@ namespace Valbevel.RalraVia.RevitExtensions
         public static void SetNormBase(this Document doc, string normBase, bool withTransaction = true) =>
             SetValue(doc, "NormBase", normBase ?? string.Empty, withTransaction);
 
+        public static string GetBaseDate(this Document doc) => GetString(doc, "BaseDate");
+
+        public static string GetPriceDate(this Document doc) => GetString(doc, "PriceDate");
+
         public static void SetBaseDate(this Document doc, string baseDate, bool withTransaction = true) =>
             SetValue(doc, "BaseDate", baseDate ?? string.Empty, withTransaction);
 
