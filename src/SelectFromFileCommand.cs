@@ -40,7 +40,9 @@ namespace Valbevel.RalraVia
             {
                 OpenFileDialog openFileDialog = new OpenFileDialog()
                 {
-                    Filter = "Файлы выбора элементов (*.txt)|*.txt"
+                    // The list that SaveSelectedElementIdsToFileCommand writes to the temp folder.
+                    Filter = "Файлы выбора элементов (*.lst;*.txt)|*.lst;*.txt",
+                    InitialDirectory = Path.GetTempPath()
                 };
 
                 bool? result = openFileDialog.ShowDialog();

@@ -50,6 +50,7 @@ namespace Valbevel.RalraVia.Tests
                 Wall wall = model.AddWall(5);
                 View active = model.Document.AddElement(new View(model.Document));
                 View other = model.Document.AddElement(new View(model.Document));
+                model.Document.AddElement(new ViewSheet(model.Document));
                 model.Document.ActiveView = active;
 
                 SelectionModel.SetIsolateElements(model.Document, new[] { wall.Id }, true);
@@ -61,6 +62,22 @@ namespace Valbevel.RalraVia.Tests
 
                 SelectionModel.CancelIsolateElements(model.Document);
                 CollectionAssert.IsEmpty(active.IsolatedElementIds);
+            }
+        }
+
+        [Test]
+        public void ManualCopyPickLeavesOutTheSourceByItsId()
+        {
+            using (var model = new TestModel())
+            {
+                Wall source = model.AddWall(5);
+                Wall other = model.AddWall(3);
+                var filter = new SelectionFilters.SameElementTypeSelectionFilter(source);
+                // The host hands a new object for the same element each time it is picked.
+                var sourceAgain = new Wall(model.Document) { Id = source.Id, Name = source.Name, Category = source.Category };
+
+                Assert.IsFalse(filter.AllowElement(sourceAgain));
+                Assert.IsTrue(filter.AllowElement(other));
             }
         }
 

@@ -203,7 +203,8 @@ namespace Valbevel.RalraVia.Model
         }
 
         /// <summary>
-        /// Shows only ids in the active view, or in every view of the document.
+        /// Shows only ids in the active view, or in every view of the document that can use
+        /// temporary visibility modes.
         /// </summary>
         public static void SetIsolateElements(Document doc, ICollection<ElementId> ids, bool activeViewOnly)
         {
@@ -234,12 +235,14 @@ namespace Valbevel.RalraVia.Model
             return ids;
         }
 
+        /// <summary>
+        /// The active view, or every view, among those that can use temporary visibility modes.
+        /// </summary>
         private static IEnumerable<View> GetViews(Document doc, bool activeViewOnly)
         {
-            if (activeViewOnly)
-                return doc.ActiveView == null ? new List<View>() : new List<View> { doc.ActiveView };
-            return new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
-                .Where(v => !v.IsTemplate && !(v is ViewSchedule)).ToList();
+            IEnumerable<View> views = activeViewOnly ? new[] { doc.ActiveView }
+                : new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>();
+            return views.Where(v => v != null && v.CanUseTemporaryVisibilityModes()).ToList();
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Valbevel.RalraVia.SelectionFilters
 
         public bool AllowElement(Element elem)
         {
-            if (elem == _sourceElement)
+            if (elem.Id == _sourceElement.Id)
             {
                 return false;
             }

@@ -209,9 +209,9 @@ namespace Valbevel.RalraVia.ViewModels
                 return;
             }
 
-            // Clears the current set in place rather than replacing it, so the ElementIds setter
-            // does not run and the count, validity and filter text are raised by hand.
-            this.ElementIds.Clear();
+            // Replaces the current set with an empty one: the set may be a cached one that the
+            // filter window shares, which must stay whole.
+            this.ElementIds = new List<ElementId>();
             _filtersDict = null;
             RaisePropertyChanged(nameof(AppliedFiltersString));
             RaisePropertyChanged(nameof(ElementsCount));

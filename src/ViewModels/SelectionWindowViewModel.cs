@@ -223,9 +223,9 @@ namespace Valbevel.RalraVia.ViewModels
                 return;
             }
 
-            // Clears the current set in place, so the setter's notifications do not fire and are
-            // raised by hand below.
-            this.ElementIds.Clear();
+            // Replaces the current set with an empty one: the set may be a cached one that the
+            // filter window shares, which must stay whole.
+            this.ElementIds = new List<ElementId>();
             _filtersDict = null;
             RaisePropertyChanged(nameof(AppliedFiltersString));
             RaisePropertyChanged(nameof(ElementsCount));

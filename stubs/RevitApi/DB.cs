@@ -223,12 +223,22 @@ namespace Autodesk.Revit.DB
         /// <summary>Elements the view shows alone for now; empty when nothing is isolated.</summary>
         internal ICollection<ElementId> IsolatedElementIds { get; private set; } = new List<ElementId>();
         public bool IsTemplate { get; internal set; }
-        public void IsolateElementsTemporary(ICollection<ElementId> ids) => IsolatedElementIds = ids.ToList();
+        /// <summary>Templates, schedules and sheets take no temporary hide or isolate.</summary>
+        public bool CanUseTemporaryVisibilityModes() => !IsTemplate && !(this is ViewSchedule) && !(this is ViewSheet);
+        public void IsolateElementsTemporary(ICollection<ElementId> ids) { RequireTemporaryModes(); IsolatedElementIds = ids.ToList(); }
         public void DisableTemporaryViewMode(TemporaryViewMode mode)
         {
+            RequireTemporaryModes();
             if (mode == TemporaryViewMode.TemporaryHideIsolate) IsolatedElementIds = new List<ElementId>();
         }
+        private void RequireTemporaryModes()
+        {
+            if (!CanUseTemporaryVisibilityModes())
+                throw new Exceptions.InvalidOperationException("The view cannot use temporary visibility modes.");
+        }
     }
+
+    public class ViewSheet : View { public ViewSheet(Document d) : base(d) { } }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
