@@ -66,6 +66,23 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Test]
+        public void MepSystemGivesWhatItServesAndWhatConnectsIt()
+        {
+            using (var model = new TestModel())
+            {
+                Document doc = model.Document;
+                var fitting = doc.AddElement(new FamilyInstance(doc) { Category = new Category(BuiltInCategory.OST_PipeFitting, "Соединительные детали трубопроводов") });
+                var pipe = doc.AddElement(new Autodesk.Revit.DB.Plumbing.Pipe(doc) { Category = new Category(BuiltInCategory.OST_PipeCurves, "Трубы") });
+                var system = doc.AddElement(new Autodesk.Revit.DB.Plumbing.PipingSystem(doc));
+                system.PipingNetwork.Insert(pipe);
+                system.PipingNetwork.Insert(fitting);
+
+                CollectionAssert.AreEquivalent(new Element[] { pipe, fitting }, SelectionModel.SelectMepSystems(doc, Enumerations.MepSystems.Piping));
+                CollectionAssert.IsEmpty(SelectionModel.SelectMepSystems(doc, Enumerations.MepSystems.Mechanical));
+            }
+        }
+
+        [Test]
         public void ManualCopyPickLeavesOutTheSourceByItsId()
         {
             using (var model = new TestModel())

@@ -144,13 +144,19 @@ namespace Valbevel.RalraVia.Model
         }
 
         /// <summary>
-        /// Elements of the pipes, ducts or cable trays that make up the system.
+        /// The elements of the document's electrical, mechanical or piping systems: what each
+        /// system serves, such as equipment and terminals, and the ducts or pipes with their
+        /// fittings and accessories that connect it.
         /// </summary>
         public static IEnumerable<Element> SelectMepSystems(Document doc, MepSystems system)
         {
-            Type type = system == MepSystems.Electrical ? typeof(CableTray)
-                : system == MepSystems.Mechanical ? typeof(Duct) : typeof(Pipe);
-            return new FilteredElementCollector(doc).OfClass(type).ToList();
+            Type type = system == MepSystems.Electrical ? typeof(ElectricalSystem)
+                : system == MepSystems.Mechanical ? typeof(MechanicalSystem) : typeof(PipingSystem);
+            return new FilteredElementCollector(doc).OfClass(type).Cast<MEPSystem>()
+                .SelectMany(s => s.Elements.Cast<Element>()
+                    .Concat((s as MechanicalSystem)?.DuctNetwork.Cast<Element>() ?? Enumerable.Empty<Element>())
+                    .Concat((s as PipingSystem)?.PipingNetwork.Cast<Element>() ?? Enumerable.Empty<Element>()))
+                .ToList();
         }
 
         #endregion

@@ -377,6 +377,7 @@ namespace Valbevel.RalraVia.ViewModels
                     // The added entry carries an empty parameter list, since no element is at hand
                     // to read parameters from.
                     var newCatVm = new CategorySettings(cat, newCat.FullName(), new List<ParameterEnableSettings>());
+                    newCatVm.PropertyChanged += OnCategorySettingsChanged;
                     CategoriesSettings.Add(newCatVm);
                 }
                 else if (catVm != null && !state)

@@ -88,9 +88,23 @@ namespace Autodesk.Revit.DB
     public class SpatialElement : Element { public SpatialElement(Document d) : base(d) { } }
 }
 
-namespace Autodesk.Revit.DB.Mechanical { public class Duct : MEPCurve { public Duct(Document d) : base(d) { } } }
-namespace Autodesk.Revit.DB.Plumbing { public class Pipe : MEPCurve { public Pipe(Document d) : base(d) { } } }
-namespace Autodesk.Revit.DB.Electrical { public class CableTray : MEPCurve { public CableTray(Document d) : base(d) { } } }
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public class Duct : MEPCurve { public Duct(Document d) : base(d) { } }
+    /// <summary>DuctNetwork: the ducts, fittings and accessories that connect the system's elements.</summary>
+    public class MechanicalSystem : MEPSystem { public MechanicalSystem(Document d) : base(d) { } public ElementSet DuctNetwork { get; } = new ElementSet(); }
+}
+namespace Autodesk.Revit.DB.Plumbing
+{
+    public class Pipe : MEPCurve { public Pipe(Document d) : base(d) { } }
+    /// <summary>PipingNetwork: the pipes, fittings and accessories that connect the system's elements.</summary>
+    public class PipingSystem : MEPSystem { public PipingSystem(Document d) : base(d) { } public ElementSet PipingNetwork { get; } = new ElementSet(); }
+}
+namespace Autodesk.Revit.DB.Electrical
+{
+    public class CableTray : MEPCurve { public CableTray(Document d) : base(d) { } }
+    public class ElectricalSystem : MEPSystem { public ElectricalSystem(Document d) : base(d) { } }
+}
 namespace Autodesk.Revit.DB.Structure
 {
     /// <summary>Reinforcement elements name the element that hosts them.</summary>
@@ -108,4 +122,9 @@ namespace Autodesk.Revit.DB.Structure
     public class FabricArea : HostedReinforcement { public FabricArea(Document d) : base(d) { } }
     public class FabricSheet : HostedReinforcement { public FabricSheet(Document d) : base(d) { } }
 }
-namespace Autodesk.Revit.DB { public class MEPCurve : Element { public MEPCurve(Document d) : base(d) { } } }
+namespace Autodesk.Revit.DB
+{
+    public class MEPCurve : Element { public MEPCurve(Document d) : base(d) { } }
+    /// <summary>Elements: the equipment, terminals and fixtures that the system serves.</summary>
+    public abstract class MEPSystem : Element { protected MEPSystem(Document d) : base(d) { } public ElementSet Elements { get; } = new ElementSet(); }
+}

@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         OST_Mass = -2003400, OST_MassForm = -2003401, OST_MEPSpaces = -2003600, OST_HVAC_Zones = -2008107,
         OST_IOSModelGroups = -2000095, OST_Doors = -2000023, OST_Windows = -2000014, OST_Materials = -2000700,
         OST_Levels = -2000240, OST_Schedules = -2000573, OST_DuctCurves = -2008000, OST_CableTray = -2008130,
+        OST_PipeFitting = -2008049, OST_DuctFitting = -2008010,
     }
 
     public enum BuiltInParameter
