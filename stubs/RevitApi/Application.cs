@@ -9,8 +9,8 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public class Application
     {
-        public Application(AddInId activeAddInId = null) { ActiveAddInId = activeAddInId ?? new AddInId(Guid.NewGuid()); }
-        public AddInId ActiveAddInId { get; set; }
+        internal Application(AddInId activeAddInId = null) { ActiveAddInId = activeAddInId ?? new AddInId(Guid.NewGuid()); }
+        public AddInId ActiveAddInId { get; internal set; }
         public string VersionNumber => "2019";
         public string Language => "Russian";
         public List<Document> Documents { get; } = new List<Document>();
@@ -37,7 +37,7 @@ namespace Autodesk.Revit.ApplicationServices
     public class ControlledApplication
     {
         private readonly Application _application;
-        public ControlledApplication(Application application) { _application = application; }
+        internal ControlledApplication(Application application) { _application = application; }
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized { add => _application.ApplicationInitialized += value; remove => _application.ApplicationInitialized -= value; }
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add => _application.DocumentOpened += value; remove => _application.DocumentOpened -= value; }
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged { add => _application.DocumentChanged += value; remove => _application.DocumentChanged -= value; }

@@ -30,7 +30,7 @@ namespace Autodesk.Revit.UI
 
     public class ExternalCommandData
     {
-        public ExternalCommandData(UIApplication application) { Application = application; }
+        internal ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; set; }
         public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
     }
@@ -52,7 +52,7 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument
         {
             get => _active.TryGetValue(Application, out var d) ? d : null;
-            set => _active[Application] = value;
+            internal set => _active[Application] = value;
         }
         public event EventHandler<IdlingEventArgs> Idling { add => UIControlledApplication.IdlingHandlers.Add(value); remove => UIControlledApplication.IdlingHandlers.Remove(value); }
         public DockablePane GetDockablePane(DockablePaneId id) =>
