@@ -32,9 +32,10 @@ namespace Valbevel.RalraVia
             ids = ids ?? new List<ElementId>();
             ICollection<ElementId> withoutNorms = SelectionModel.GetElementsNorms(doc, false);
             ICollection<ElementId> toReset = SelectionModel.GetNeededToResetNormsElementIds(doc);
+            ICollection<ElementId> selectedWithNorms = SelectionModel.GetElementsNorms(doc, ids, true);
             var vm = new NormsExportModeWindowViewModel
             {
-                HaveSelected = SelectionModel.GetElementsNorms(doc, ids, true).Count > 0,
+                HaveSelected = selectedWithNorms.Count > 0,
                 HaveWithoutNorms = withoutNorms.Count > 0,
                 HaveErrorNorms = toReset.Count > 0,
                 HaveWithoutNormsInSelection = withoutNorms.Intersect(ids).Any(),
@@ -44,9 +45,7 @@ namespace Valbevel.RalraVia
             if (new NormsExportModeWindow(vm).ShowDialog() != true)
                 return Result.Cancelled;
 
-            ICollection<ElementId> exportIds = vm.ExportSelected
-                ? SelectionModel.GetElementsNorms(doc, ids, true)
-                : SelectionModel.GetElementsNorms(doc);
+            ICollection<ElementId> exportIds = vm.ExportSelected ? selectedWithNorms : SelectionModel.GetElementsNorms(doc);
             if (exportIds.Count == 0)
                 return Result.Cancelled;
 
