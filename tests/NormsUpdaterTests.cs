@@ -56,6 +56,26 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Test]
+        public void ReportsListChangedAndAddedWallsByMode()
+        {
+            using (var model = new TestModel())
+            {
+                Wall changed = model.AddWall(5);
+                model.JoinUpdater();
+                model.Run(() => changed.SetEntity(LengthNorm(changed, exported: true).CreateExtensibleStorage()));
+                model.Run(() => changed.LookupParameter("Длина").Set(UnitUtils.ConvertToInternalUnits(7, DisplayUnitType.DUT_METERS)));
+                model.Run(() => model.AddWall(3));
+
+                string[] Groups(bool isReexport) => new ViewModels.WarningWindowViewModel(model.Document, isReexport)
+                    .Warnings.Select(w => $"{w.WarningName}: {w.Elements.Count}").ToArray();
+
+                CollectionAssert.AreEqual(new[] { "Изменены параметры (1): 1", "Добавлены элементы (1): 1" }, Groups(false));
+                // The changed wall waits for its norms to be reset before it is listed for re-export.
+                CollectionAssert.AreEqual(new[] { "Элементы со сметными нормами были удалены: 0" }, Groups(true));
+            }
+        }
+
+        [Test]
         public void DeletingAnElementFlagsReExport()
         {
             using (var model = new TestModel())

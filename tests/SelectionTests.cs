@@ -27,6 +27,29 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Test]
+        public void DeleteDialogQuickChoiceTakesTheElementsWithNorms()
+        {
+            using (var model = new TestModel())
+            {
+                Wall first = model.AddWall(5);
+                Wall second = model.AddWall(4);
+                model.AddWall(3);
+                model.Run(() =>
+                {
+                    first.SetEntity(NormsStorageTests.FullNormsElement(first).CreateExtensibleStorage());
+                    second.SetEntity(NormsStorageTests.FullNormsElement(second).CreateExtensibleStorage());
+                });
+
+                var viewModel = new ViewModels.NormsDeleteWindowViewModel(model.Document);
+                Assert.IsFalse(viewModel.IsValid, "no filter applied yet");
+
+                viewModel.SelectedSelectionType = Enumerations.SelectionType.QuickAccess;
+                CollectionAssert.AreEquivalent(new[] { first.Id, second.Id }, viewModel.ElementIds);
+                Assert.IsTrue(viewModel.IsValid);
+            }
+        }
+
+        [Test]
         public void IgnoredElementIsNeitherChangedNorToReset()
         {
             using (var model = new TestModel())
