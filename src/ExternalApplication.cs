@@ -262,12 +262,12 @@ namespace Valbevel.RalraVia
 
         public void UpdateNormsPanelState()
         {
-            if (_normsPanelButton != null)
+            if (_normsPanelButton != null && _uiapp != null)
             {
                 // The caption follows the pane's real state. It stays correct whether the pane was
                 // toggled by the command or by any other visibility change reported through
                 // DockableFrameVisibilityChanged.
-                if ((_uiapp?.GetDockablePane(NormsPanel.PaneId)).IsShown())
+                if (_uiapp.GetDockablePane(NormsPanel.PaneId).IsShown())
                 {
                     _normsPanelButton.ItemText = "  Скрыть \nпанель";
                     _normsPanelButton.ToolTip = "Скрыть панель сметных норм";

@@ -441,13 +441,13 @@ namespace Valbevel.RalraVia
                 var globalHeaderIndex = iniFile.FindIndex(s => s.Equals("{Global}", StringComparison.InvariantCultureIgnoreCase));
                 for(int i = globalHeaderIndex+1; i < iniFile.Count; i++) {
                     var entireLine = iniFile[i].Trim();
-                    // Example: "Autoset = Class" gives " Class" with its leading space kept, and
-                    // "Autoset" alone gives an empty string. Only the text between the first '='
-                    // and any second '=' is returned.
+                    // Example: "Autoset = Class" gives "Class", trimmed of the spaces around it,
+                    // and "Autoset" alone gives an empty string. Only the text between the first
+                    // '=' and any second '=' is returned.
                     if(entireLine.StartsWith("Autoset", StringComparison.InvariantCultureIgnoreCase)) {
                         var paramNameData = entireLine.Split(new [] {'='});
                         if (paramNameData.Length <= 1) break;
-                        result = paramNameData[1];
+                        result = paramNameData[1].Trim();
                         break;
                     }
                     // The next section header ends the search, so an Autoset line in a later

@@ -160,7 +160,7 @@ namespace Valbevel.RalraVia
             var loggingConfig = new LoggingConfiguration();
 
             var fileTarget = new FileTarget();
-            loggingConfig.AddTarget("logfile", fileTarget);
+            loggingConfig.AddTarget("file", fileTarget);
 
             fileTarget.FileName = logFilePath;
             // Archiving starts once the file passes 10485760 bytes (10 MiB), and at most 3 archive

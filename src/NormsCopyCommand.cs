@@ -52,16 +52,18 @@ namespace Valbevel.RalraVia
             // Получение выбранных элементов
             var selectedIds = ui_doc.Selection.GetElementIds( );
 
-            // Если выбранных элементов нет - показываем предложение выбрать их
-            if ( selectedIds.Count == 0 )
+            // Если выбранных элементов нет - показываем предложение выбрать их. A first selected
+            // element without norms is no source either, so the user picks one the same way.
+            if ( selectedIds.Count == 0 || !SelectionModel.HaveElementsNorms( ui_doc.Document, new List<Autodesk.Revit.DB.ElementId> { selectedIds.First( ) }, false ) )
             {
                 // On a null id the pick's own result, Cancelled or Failed, becomes the command
-                // result. Otherwise the picked element replaces the empty selection, so
+                // result. Otherwise the picked element replaces the selection, so
                 // selectedIds.First() below is that element.
                 var selectRes = SelectElementWithNorms( ui_doc, out Autodesk.Revit.UI.Result result );
                 if ( selectRes == null )
                     return result;
 
+                selectedIds.Clear( );
                 selectedIds.Add( selectRes );
                 ui_doc.Selection.SetElementIds( selectedIds );
             }
@@ -336,9 +338,10 @@ namespace Valbevel.RalraVia
         void CopyNormsToElementRecursive( Autodesk.Revit.DB.Element sourceElement, Autodesk.Revit.DB.Element targetElement )
         {
             // Copies the element's own norms first, then walks sub-components pairwise by index,
-            // so source and target are expected to list their sub-components in the same order and
-            // count. For example, source subs [A, B] and target subs [A2, B2] give A→A2 and B→B2,
-            // each recursing further.
+            // so source and target are expected to list their sub-components in the same order.
+            // Sub-components past the shorter list, or of a target that is no family instance, are
+            // left out. For example, source subs [A, B] and target subs [A2, B2] give A→A2 and
+            // B→B2, each recursing further.
             if ( sourceElement == null || targetElement == null )
                 return;
 
@@ -351,7 +354,7 @@ namespace Valbevel.RalraVia
                 var subElements = sourceFI.GetSubComponentIds( ).Select( id => revitDoc.GetElement( id ) ).ToList( );
                 var targetElements = ( targetElement as Autodesk.Revit.DB.FamilyInstance )?.GetSubComponentIds( ).Select( id => revitDoc.GetElement( id ) ).ToList( );
 
-                for ( int i = 0; i < subElements.Count( ); i++ )
+                for ( int i = 0; i < subElements.Count( ) && i < ( targetElements?.Count ?? 0 ); i++ )
                     CopyNormsToElementRecursive( subElements[ i ], targetElements[ i ] );
             }
         }

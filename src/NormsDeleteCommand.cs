@@ -81,10 +81,10 @@ namespace Valbevel.RalraVia
                 }
 
                 // Если в выборке отсутствуют элементы с нормами
-                if (!selectedElements.Any())
+                if (dialogResult != true || !selectedElements.Any())
                 {
-                    // Returns Cancelled when nothing is left to process, for example when the
-                    // filter kept no element with norms.
+                    // Returns Cancelled when the dialog was not confirmed or nothing is left to
+                    // process, for example when the filter kept no element with norms.
                     return Result.Cancelled;
                 }
             }

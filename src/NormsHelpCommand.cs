@@ -65,7 +65,7 @@ namespace Valbevel.RalraVia
         process.StartInfo.FileName = Path.Combine(windowsDir, "hh.exe");
         // With -mapid, hh.exe opens the topic whose map id is Topics.Hlp_PlaginRevit in the
         // bsm.chm file next to the registered path.
-        process.StartInfo.Arguments = "-mapid "+Topics.Hlp_PlaginRevit+" " + path;
+        process.StartInfo.Arguments = "-mapid "+Topics.Hlp_PlaginRevit+" \"" + path + "\"";
         process.Start();
       }
       finally

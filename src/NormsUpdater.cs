@@ -83,7 +83,7 @@ namespace Valbevel.RalraVia
             // C nested in B nested in A and only C modified, where B and A have norms, the list
             // becomes C, B, A. A parent without norms is skipped, but the walk continues past it.
             var allModifiedElements = elementIds.Select(id => revitDoc.GetElement(id)).ToList();
-            foreach (var el in allModifiedElements.Where(e => (e as FamilyInstance)?.SuperComponent != null))
+            foreach (var el in allModifiedElements.Where(e => (e as FamilyInstance)?.SuperComponent != null).ToList())
             {
                 var superComponent = (el as FamilyInstance)?.SuperComponent as FamilyInstance;
                 while (superComponent != null)

@@ -178,9 +178,9 @@ namespace Valbevel.RalraVia
         private XmlDocument MakeParsing(ICollection<ElementId> selectedIds, Document revitDoc, bool skipIgnoredLayers, ProgressDialog progressDialog = null)
         {
             var xDoc = XmlFileCreator.CreateXmlDocument(revitDoc);
-            // Without the XML skeleton there is nothing to fill, so null is returned and the
-            // dialog is not finished here.
-            if (xDoc == null) { return null; }
+            // Without the XML skeleton there is nothing to fill, so the dialog is finished as
+            // failed and null is returned.
+            if (xDoc == null) { progressDialog?.Finish(false); return null; }
 
             // The skeleton must have a Document root with an Elements child; all element nodes are
             // appended under Elements.

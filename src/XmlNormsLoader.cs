@@ -370,7 +370,7 @@ namespace Valbevel.RalraVia
 
                                 foreach (NormsParameter param in normsLayer.Params)
                                 {
-                                    NormsParameter normsParamStored = normsElement
+                                    NormsParameter normsParamStored = normsStoredElement
                                         .FindUserParameter(param.Name, normsLayer.LayerId);
                                     // не учитываем тонкости работы с округлениями, просто сравниваем значения
                                     if (normsParamStored != null

@@ -84,5 +84,31 @@ namespace Valbevel.RalraVia.Tests
                 Assert.Throws<System.Exception>(() => new NormsStringParameter(parameterEntity));
             }
         }
+
+        [Test]
+        public void EqualityIgnoresStateFlagsButCountsRepeats()
+        {
+            using (var model = new TestModel())
+            {
+                Wall wall = model.AddWall(5);
+                NormsElement stored = FullNormsElement(wall), exported = FullNormsElement(wall);
+                exported.Norms[0].Corrections = stored.Norms[0].Corrections;
+                exported.IsExported = true;
+                Assert.AreEqual(stored, exported);
+                Assert.AreEqual(stored.GetHashCode(), exported.GetHashCode());
+
+                NormsParameter x = new NormsParameter { Name = "x", NormUnit = "м" }, y = new NormsParameter { Name = "y", NormUnit = "м" };
+                stored.Params = new List<NormsParameter> { x, x, y };
+                exported.Params = new List<NormsParameter> { x, y, y };
+                Assert.AreNotEqual(stored, exported);
+            }
+        }
+
+        [Test]
+        public void LoggedErrorsGoToTheNamedLogFile()
+        {
+            Logger.Error("NormsStorageTests", "запись в журнал");
+            StringAssert.Contains("запись в журнал", System.IO.File.ReadAllText(Logger.LogFile));
+        }
     }
 }

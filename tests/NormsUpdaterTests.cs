@@ -72,6 +72,61 @@ namespace Valbevel.RalraVia.Tests
                 CollectionAssert.AreEqual(new[] { "Изменены параметры (1): 1", "Добавлены элементы (1): 1" }, Groups(false));
                 // The changed wall waits for its norms to be reset before it is listed for re-export.
                 CollectionAssert.AreEqual(new[] { "Элементы со сметными нормами были удалены: 0" }, Groups(true));
+
+                Wall added = model.AddWall(2);
+                NormsElement addedNorms = LengthNorm(added, exported: false);
+                addedNorms.IsChanged = true;
+                addedNorms.Norms[0].Value = 4;
+                model.Updater.Suspend();
+                model.Run(() => added.SetEntity(addedNorms.CreateExtensibleStorage()));
+                CollectionAssert.AreEqual(new[] { "Добавлены элементы со сметными нормами (1): 1" }, Groups(true));
+            }
+        }
+
+        [Test]
+        public void ChangedNestedInstanceMarksItsParentWithNormsToo()
+        {
+            using (var model = new TestModel())
+            {
+                var parent = model.Document.AddElement(new FamilyInstance(model.Document) { Name = "Окно" });
+                var nested = model.Document.AddElement(new FamilyInstance(model.Document) { Name = "Створка", SuperComponent = parent });
+                parent.SubComponentIds.Add(nested.Id);
+                Parameter width = nested.AddParameter("Длина", StorageType.Double, ParameterType.Length);
+                model.Run(() =>
+                {
+                    parent.SetEntity(LengthNorm(parent, exported: true).CreateExtensibleStorage());
+                    nested.SetEntity(LengthNorm(nested, exported: true).CreateExtensibleStorage());
+                });
+                model.JoinUpdater();
+
+                model.Run(() => width.Set(UnitUtils.ConvertToInternalUnits(1, DisplayUnitType.DUT_METERS)));
+
+                Assert.AreEqual(2, nested.GetNormsElement().Norms[0].Value, 1e-9);
+                Assert.IsTrue(parent.GetNormsElement().IsUpdated);
+            }
+        }
+
+        [Test]
+        public void FormulaFaultsAreReportedOnTheNormAndUnitsConverted()
+        {
+            using (var model = new TestModel())
+            {
+                Wall wall = model.AddWall(5);
+                NormsElement normsElement = LengthNorm(wall, exported: false);
+                normsElement.Norms[0].Formula = "2*{Длина";
+                normsElement.Norms.Add(new NormModel { Number = 2, Formula = "{Кирпич.Объем_материала}" });
+                normsElement.Norms.Add(new NormModel { Number = 3, Formula = "{Толщина}" });
+                normsElement.Params.Add(new NormsParameter { Name = "Толщина", Value = 20, NormUnit = "см" });
+
+                normsElement.UpdateNormsValues(model.Document);
+
+                // No closing brace, and a material that neither the element nor its (absent) geometry has.
+                Assert.IsFalse(normsElement.Norms[0].IsValidValue || normsElement.Norms[1].IsValidValue);
+                Assert.AreEqual(0.2, normsElement.Norms[2].Value, 1e-9);
+
+                normsElement.Params = null;
+                normsElement.Layers.Add(new NormsElementLayer { LayerId = 1, Params = new List<NormsParameter> { new NormsParameter { Name = "Толщина", IsChanged = true } } });
+                Assert.IsFalse(normsElement.HaveChangedParams);
             }
         }
 

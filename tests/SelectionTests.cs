@@ -50,6 +50,28 @@ namespace Valbevel.RalraVia.Tests
         }
 
         [Test]
+        public void FilterDialogMatchesTheEstimateNumberAndTakesAnEmptySet()
+        {
+            using (var model = new TestModel())
+            {
+                Wall wall = model.AddWall(5);
+                model.AddWall(4);
+                model.Run(() => wall.SetEntity(NormsStorageTests.FullNormsElement(wall).CreateExtensibleStorage()));
+
+                var viewModel = new ViewModels.FilterSelectionWindowViewModel(model.UIDocument);
+                Assert.IsNotEmpty(viewModel.FilterCollection);
+                viewModel.SelectedSelectionMode = Enumerations.SelectionMode.SelectWith;
+                viewModel.EstimationFilter = "12";
+                viewModel.EstimationNoFilterEnabled = true;
+                CollectionAssert.AreEqual(new[] { wall.Id }, viewModel.ElementIds);
+
+                // No element was added, so the estimate number has nothing to narrow.
+                viewModel.SelectedSelectionMode = Enumerations.SelectionMode.SelectAdded;
+                CollectionAssert.IsEmpty(viewModel.ElementIds);
+            }
+        }
+
+        [Test]
         public void IgnoredElementIsNeitherChangedNorToReset()
         {
             using (var model = new TestModel())

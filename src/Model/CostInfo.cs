@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Formats.Nrbf;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -120,14 +121,24 @@ namespace Valbevel.RalraVia.Model
             try
             {
                 var dataStream = new MemoryStream();
-                string entityName = @"Valbevel.RalraVia.Model.CostInfo";
-                var binFormatter = new BinaryFormatter()
-                {
-                    Binder = new EntityDeserializationBinder(entityName)
-                };
                 dataStream.Write(bytes.ToArray(), 0, bytes.Count);
                 dataStream.Seek(0, SeekOrigin.Begin);
-                result = binFormatter.Deserialize(dataStream);
+                // The payload is read as plain records, so no type named in it is loaded. It must
+                // hold a CostInfo under any assembly name, and its fields are the properties'
+                // backing fields.
+                ClassRecord record = NrbfDecoder.DecodeClassRecord(dataStream);
+                string Field(string property) => $"<{property}>k__BackingField";
+                if (record.TypeNameMatches(typeof(CostInfo)))
+                {
+                    result = new CostInfo
+                    {
+                        Direct = record.GetDouble(Field(nameof(Direct))),
+                        Salary = record.GetDouble(Field(nameof(Salary))),
+                        Machine = record.GetDouble(Field(nameof(Machine))),
+                        Machinist = record.GetDouble(Field(nameof(Machinist))),
+                        Material = record.GetDouble(Field(nameof(Material)))
+                    };
+                }
             }
             catch (Exception ex)
             {

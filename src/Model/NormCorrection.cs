@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Formats.Nrbf;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -135,14 +136,28 @@ namespace Valbevel.RalraVia.Model
             try
             {
                 var dataStream = new MemoryStream();
-                string entityName = @"Valbevel.RalraVia.Model.NormCorrection";
-                var binFormatter = new BinaryFormatter()
-                {
-                    Binder = new EntityDeserializationBinder(entityName)
-                };
                 dataStream.Write(bytes.ToArray(), 0, bytes.Count);
                 dataStream.Seek(0, SeekOrigin.Begin);
-                result = binFormatter.Deserialize(dataStream);
+                // The payload is read as plain records, so no type named in it is loaded. It must
+                // hold a NormCorrection under any assembly name, and its fields are the properties'
+                // backing fields.
+                ClassRecord record = NrbfDecoder.DecodeClassRecord(dataStream);
+                string Field(string property) => $"<{property}>k__BackingField";
+                if (record.TypeNameMatches(typeof(NormCorrection)))
+                {
+                    result = new NormCorrection
+                    {
+                        Code = record.GetString(Field(nameof(Code))),
+                        Name = record.GetString(Field(nameof(Name))),
+                        Reason = record.GetString(Field(nameof(Reason))),
+                        Salary = record.GetDouble(Field(nameof(Salary))),
+                        Machine = record.GetDouble(Field(nameof(Machine))),
+                        Machinist = record.GetDouble(Field(nameof(Machinist))),
+                        Material = record.GetDouble(Field(nameof(Material))),
+                        Labor = record.GetDouble(Field(nameof(Labor))),
+                        LaborMachinist = record.GetDouble(Field(nameof(LaborMachinist)))
+                    };
+                }
             }
             catch (Exception ex)
             {

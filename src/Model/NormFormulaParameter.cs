@@ -146,7 +146,7 @@ namespace Valbevel.RalraVia.Model
         {
             // Combines the same three values that CheckEquality compares, so equal parameters give
             // equal hash codes.
-            return Name.GetHashCode () ^ MinValue.GetHashCode () ^ MaxValue.GetHashCode ();
+            return (Name?.GetHashCode () ?? 0) ^ MinValue.GetHashCode () ^ MaxValue.GetHashCode ();
         }
 
         public override bool Equals (object obj)

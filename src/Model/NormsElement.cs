@@ -116,7 +116,7 @@ namespace Valbevel.RalraVia.Model
             {
                 if (IsUpdated)
                     return true;
-                if (HasUserParams)
+                if (HasUserParams && Params != null)
                 {
                     // Only element-level Params are collected, even though formula tokens may
                     // resolve to layer parameters below.
@@ -386,13 +386,13 @@ namespace Valbevel.RalraVia.Model
         }
 
         /// <summary>
-        /// Combines with XOR the hashes of the id, layers, norms, params and the four state flags.
+        /// Combines with XOR the hashes of the id, layers, norms and params, which Equals compares;
+        /// the state flags take no part, as in CheckEquality.
         /// </summary>
         public override int GetHashCode()
         {
             return ParentElementId.GetHashCode() ^ ListsComparer.GetListElementsHashCode(Layers) ^
-                ListsComparer.GetListElementsHashCode(Norms) ^ ListsComparer.GetListElementsHashCode(Params) ^ IsExported.GetHashCode() ^ IsChanged.GetHashCode() ^
-                IsUpdated.GetHashCode() ^ IsNewlyAdded.GetHashCode();
+                ListsComparer.GetListElementsHashCode(Norms) ^ ListsComparer.GetListElementsHashCode(Params);
         }
 
         /// <summary>
@@ -703,7 +703,7 @@ namespace Valbevel.RalraVia.Model
 
         /// <summary>
         /// Returns each {...} token with its braces, in order: "{A}+{B|C}" gives ["{A}", "{B|C}"].
-        /// The scan resumes after each closing brace.
+        /// The scan resumes after each closing brace, and an opening brace without one ends it.
         /// </summary>
         private List<string> FindParamsInFormula(string formulaString)
         {
@@ -719,6 +719,8 @@ namespace Valbevel.RalraVia.Model
                 //получаем индекс закрывающей скобки
                 //и сдвигаем указатель на первый символ после второй скобки
                 startIndex = formulaString.IndexOf('}', iStartIndex) + 1;
+                if (startIndex == 0)
+                    break;
                 int endIndex = startIndex;
                 //выбираем строку из параметров
                 string s = formulaString.Substring(iStartIndex, endIndex - iStartIndex);

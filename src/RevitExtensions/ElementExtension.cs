@@ -563,6 +563,8 @@ namespace Valbevel.RalraVia.RevitExtensions
             // it is painted on several faces.
             List<Material> materials = new List<Material>();
             GeometryElement geometry = element.get_Geometry(new Options());
+            if (geometry == null)
+                return materials;
             foreach (GeometryObject geometryObject in geometry)
             {
                 if (geometryObject is Solid)
@@ -780,9 +782,9 @@ namespace Valbevel.RalraVia.RevitExtensions
         private static bool TryGetTextValueFromHostObject(HostObjAttributes hostObj, string paramName, int layerId, out string val)
         {
             val = string.Empty;
-            // A missing compound structure or layer gives false here instead of an exception, in
-            // contrast to the numeric TryGetValueFromHostObject.
-            CompoundStructure cs = hostObj.GetCompoundStructure();
+            // A missing host type, compound structure or layer gives false here instead of an
+            // exception, in contrast to the numeric TryGetValueFromHostObject.
+            CompoundStructure cs = hostObj?.GetCompoundStructure();
             if (cs == null)
             {
                 return false;

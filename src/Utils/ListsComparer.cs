@@ -19,7 +19,8 @@ namespace Valbevel.RalraVia.Utils
                 return false;
             }
 
-            return first.All(second.Contains);
+            // Each value must occur as often in both lists, so [a, a, b] and [a, b, b] differ.
+            return first.All(item => first.Count(x => EqualityComparer<T>.Default.Equals(x, item)) == second.Count(x => EqualityComparer<T>.Default.Equals(x, item)));
         }
 
         public static int GetListElementsHashCode<T>(IList<T> list)

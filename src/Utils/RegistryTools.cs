@@ -60,35 +60,37 @@ namespace Valbevel.RalraVia.Utils
         public static string GetServerPathFromRegistry()
         {
             var userRoot = Registry.CurrentUser;
-            var registryKey = userRoot.OpenSubKey(@"Software\Valbevel\5D Смета");
-
-            if (registryKey == null)
+            using (var registryKey = userRoot.OpenSubKey(@"Software\Valbevel\5D Смета"))
             {
-                throw new Exception("Не установлено расположение плагина в реестре!");
-            }
+                if (registryKey == null)
+                {
+                    throw new Exception("Не установлено расположение плагина в реестре!");
+                }
 
-            return registryKey.GetValue("Plugin") as string;
+                return registryKey.GetValue("Plugin") as string;
+            }
         }
 
         public static bool CheckIfFirstRun()
         {
             const string propertyName = @"InWork";
             var rootKey = Registry.CurrentUser;
-            var registryKey = rootKey.OpenSubKey(@"Software\Valbevel\5D Смета", true);
-
-            if (registryKey == null)
+            using (var registryKey = rootKey.OpenSubKey(@"Software\Valbevel\5D Смета", true))
             {
+                if (registryKey == null)
+                {
+                    return true;
+                }
+
+                var names = registryKey.GetValueNames();
+                if (names.Contains(propertyName))
+                {
+                    return false;
+                }
+
+                registryKey.SetValue(propertyName, 1);
                 return true;
             }
-
-            var names = registryKey.GetValueNames();
-            if (names.Contains(propertyName))
-            {
-                return false;
-            }
-
-            registryKey.SetValue(propertyName, 1);
-            return true;
         }
         
         public static string GetWorkingDirectory()

@@ -24,7 +24,7 @@ namespace Valbevel.RalraVia.Utils
             }
             if (ds != ",")
             {
-                s = sValue.Replace(",", ds);
+                s = s.Replace(",", ds);
             }
 
             // With a ',' separator, "1.5" becomes "1,5"; with '.', "1,5" becomes "1.5"; both parse

@@ -71,7 +71,7 @@ namespace Valbevel.RalraVia.Utils
         {
             switch (unitString)
             {
-                case "м": case "cм": case "мм":
+                case "м": case "cм": case "см": case "мм":
                     return UnitType.UT_Length;
                 case "м2": case "см2": case "мм2":
                     return UnitType.UT_Area;
@@ -122,6 +122,7 @@ namespace Valbevel.RalraVia.Utils
                 case "м":
                     return DisplayUnitType.DUT_METERS;
                 case "cм":
+                case "см":
                     return DisplayUnitType.DUT_CENTIMETERS;
                 case "мм":
                     return DisplayUnitType.DUT_MILLIMETERS;
@@ -286,6 +287,7 @@ namespace Valbevel.RalraVia.Utils
             {
                 case "м":
                 case "cм":
+                case "см":
                 case "мм":
                     return ParameterType.Length;
                 case "м2":

@@ -193,12 +193,15 @@ namespace Valbevel.RalraVia.ViewModels
             if (result == true)
             {
                 // Clearing Items first keeps the resets below from rescanning the old tree, and
-                // Classificator is assigned last because its setter performs the reload.
+                // Classificator is assigned last because its setter performs the reload. The setter
+                // skips the same path, so that file is reloaded here.
                 Items = null;
                 // Categories still holds the previous list here, and its first entry is the "all
                 // categories" item.
                 SelectedCategory = Categories.FirstOrDefault();
                 NameFilter = string.Empty;
+                if (Classificator == dlg.FileName)
+                    UpdateClassification();
                 Classificator = dlg.FileName;
             }
         }

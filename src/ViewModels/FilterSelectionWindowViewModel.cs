@@ -861,8 +861,8 @@ namespace Valbevel.RalraVia.ViewModels
         private void SetEstimationNoFilter()
         {
             // This repeats the check made in SelectElements, so the method also holds when called
-            // on its own.
-            if (EstimationNoFilterEnabled == false)
+            // on its own. An empty set has nothing to match, and a collector refuses it.
+            if (EstimationNoFilterEnabled == false || ElementIds.Count() == 0)
                 return;
 
             // Keeps only elements that carry storage of the norms schema, then matches their

@@ -386,6 +386,7 @@ namespace Valbevel.RalraVia.ViewModels
                 }
 
                 RaisePropertyChanged("CategoriesSettings");
+                MakeRaisePropertyChanged();
             }
         }
 

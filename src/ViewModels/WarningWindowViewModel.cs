@@ -87,8 +87,9 @@ namespace Valbevel.RalraVia.ViewModels
                     };
                     Warnings.Add(warning);
                 }
-                else
+                else if (Warnings.Count == 0)
                 {
+                    // With no other group listed, the re-export is due to deleted elements.
                     var warning = new WarningViewModel
                     {
                         WarningName = $"Элементы со сметными нормами были удалены",

@@ -110,6 +110,7 @@ namespace Valbevel.RalraVia.XmlInterop
             XmlNode rootNode,
             Document doc)
         {
+            XmlNode xmlSpecNode = null;
             try
             {
                 //Using transaction fixes "Formatting..." bug.
@@ -117,7 +118,7 @@ namespace Valbevel.RalraVia.XmlInterop
                 {
                     transaction.Start();
 
-                    var xmlSpecNode = rootNode.AddNode("Specification");
+                    xmlSpecNode = rootNode.AddNode("Specification");
                     xmlSpecNode.AddAttribute("Name", schedule.Name);
                     // Columns must come before rows: the column pass shows hidden grouping fields
                     // and changes formats, and the row pass then reads the changed schedule's
@@ -130,8 +131,10 @@ namespace Valbevel.RalraVia.XmlInterop
             }
             catch (Exception ex)
             {
-                // A partly built Specification node stays in the XML, and the caller continues
-                // with the next schedule.
+                // A partly built Specification node is taken out of the XML, and the caller
+                // continues with the next schedule.
+                if (xmlSpecNode != null)
+                    rootNode.RemoveChild(xmlSpecNode);
                 Logger.Debug($"Failed to create specification node for {schedule?.Name}: " + ex.Message);
             }
         }
@@ -180,6 +183,7 @@ namespace Valbevel.RalraVia.XmlInterop
 
             //Hidden fields that are not used for grouping are skipped
             int fieldCounter = 1;
+            int bodyColumn = 0;
             for (var fieldOrder = 0; fieldOrder < fieldCount; ++fieldOrder)
             {
                 var field = schedule.Definition.GetField(fieldOrder);
@@ -217,9 +221,9 @@ namespace Valbevel.RalraVia.XmlInterop
                 if (field.DisplayType.Equals(ScheduleFieldDisplayType.Totals))
                     xmlSpecColumnNode.AddAttribute("Sum", 1);
 
-                // Width follows emitted-column position: the third emitted column takes the third
-                // body width, and positions past the list get 0.
-                var width = fieldCounter <= specColumnsWidth.Count ? specColumnsWidth[fieldCounter - 1] : 0;
+                // The body holds visible fields alone, so a visible field takes the next body width
+                // and a hidden grouping field, with no body column yet, gets 0.
+                var width = !field.IsHidden && bodyColumn < specColumnsWidth.Count ? specColumnsWidth[bodyColumn++] : 0;
                 xmlSpecColumnNode.AddAttribute("Width", width);
 
                 if (groupedFieldIndex >= 0)
@@ -239,6 +243,10 @@ namespace Valbevel.RalraVia.XmlInterop
                         {
                             xmlSpecColumnNode.AddAttribute("Header", 1);
                             groupHeader.ShowHeader = false;
+                            // The field is a copy, so the changed list is written back.
+                            var sortGroupFields = schedule.Definition.GetSortGroupFields();
+                            sortGroupFields[groupedFieldIndex] = groupHeader;
+                            schedule.Definition.SetSortGroupFields(sortGroupFields);
                         }
                     }
                 }

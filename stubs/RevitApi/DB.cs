@@ -50,7 +50,8 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => TypeId;
         /// <summary>Solids of the element, as the host would compute them from its shape.</summary>
         internal List<GeometryObject> Geometry { get; } = new List<GeometryObject>();
-        public GeometryElement get_Geometry(Options options) => new GeometryElement(Geometry);
+        /// <summary>Null for an element without geometry, as the host gives.</summary>
+        public GeometryElement get_Geometry(Options options) => Geometry.Count == 0 ? null : new GeometryElement(Geometry);
         public Parameter get_Parameter(BuiltInParameter bip) => ParameterList.FirstOrDefault(p => p.BuiltIn == bip);
         public Parameter get_Parameter(Guid guid) => ParameterList.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter get_Parameter(Definition definition) => ParameterList.FirstOrDefault(p => p.Definition == definition || p.Definition.Name == definition?.Name);

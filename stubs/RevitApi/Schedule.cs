@@ -55,6 +55,7 @@ namespace Autodesk.Revit.DB
         public bool ShowHeader { get; set; }
         public bool ShowFooter { get; set; }
         public bool ShowBlankLine { get; set; }
+        internal ScheduleSortGroupField Copy() => (ScheduleSortGroupField)MemberwiseClone();
     }
 
     public class ScheduleDefinition
@@ -84,10 +85,11 @@ namespace Autodesk.Revit.DB
             (Owner?.Rows() ?? new List<Element>()).SelectMany(e => e.Parameters.Cast<Parameter>()).Where(p => p.IsShared).GroupBy(p => p.GUID)
                 .Select(g => new SchedulableField(ScheduleFieldType.Instance, g.First().Id) { Name = g.First().Definition.Name })).ToList();
         public int GetSortGroupFieldCount() => _sortGroup.Count;
-        public ScheduleSortGroupField GetSortGroupField(int index) => _sortGroup[index];
-        public IList<ScheduleSortGroupField> GetSortGroupFields() => _sortGroup.ToList();
-        public void SetSortGroupFields(IList<ScheduleSortGroupField> fields) => _sortGroup = fields.ToList();
-        public void AddSortGroupField(ScheduleSortGroupField field) => _sortGroup.Add(field);
+        // The host hands out and takes in copies of the sorting/grouping fields.
+        public ScheduleSortGroupField GetSortGroupField(int index) => _sortGroup[index].Copy();
+        public IList<ScheduleSortGroupField> GetSortGroupFields() => _sortGroup.Select(f => f.Copy()).ToList();
+        public void SetSortGroupFields(IList<ScheduleSortGroupField> fields) => _sortGroup = fields.Select(f => f.Copy()).ToList();
+        public void AddSortGroupField(ScheduleSortGroupField field) => _sortGroup.Add(field.Copy());
     }
 
     public class TableSectionData
