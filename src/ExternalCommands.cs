@@ -250,8 +250,8 @@ namespace Valbevel.RalraVia
                     // The classifier is remembered only after a valid item is picked, and before
                     // the transaction runs.
                     _sessionClassificatorPath = vm.Classificator;
-                    using(var tranaction = new Transaction(doc, "tClassifyCommand")) {
-                        tranaction.Start();
+                    using(var transaction = new Transaction(doc, "tClassifyCommand")) {
+                        transaction.Start();
                         // The first attempt keeps the existing parameter when the stored name
                         // matches. If it throws, the second call with name checking off forces the
                         // parameter to be rebuilt, inside the same transaction.
@@ -259,7 +259,7 @@ namespace Valbevel.RalraVia
                             selectedElements, selectedItem);
                         if (!parameterSetSuccess)
                             SetParameterForSelectedItems(doc, classificationParameterName, selectedElements, selectedItem, false);
-                        tranaction.Commit();
+                        transaction.Commit();
                     }
                     return Result.Succeeded;
                 }

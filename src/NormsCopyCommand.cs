@@ -157,9 +157,9 @@ namespace Valbevel.RalraVia
                 return Autodesk.Revit.UI.Result.Cancelled;
             }
 
-            using ( Autodesk.Revit.DB.Transaction trad = new Autodesk.Revit.DB.Transaction( revitDoc, "tCopyNorms" ) )
+            using ( Autodesk.Revit.DB.Transaction transaction = new Autodesk.Revit.DB.Transaction( revitDoc, "tCopyNorms" ) )
             {
-                trad.Start( );
+                transaction.Start( );
 
                 foreach ( Autodesk.Revit.DB.Element targetElement in elementsToSearch )
                 {
@@ -176,7 +176,7 @@ namespace Valbevel.RalraVia
                         revitDoc.SetNeedReExportFlag( false, true );
                 }
 
-                trad.Commit( );
+                transaction.Commit( );
             }
 
             // После выполнения заданий необходимо пересчитать значения норм в модели. Для этого перебираем модифицированные элементы, ищем подэлементы 

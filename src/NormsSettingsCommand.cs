@@ -62,7 +62,7 @@ namespace Valbevel.RalraVia
 
           // Only parameters with IsChanged are kept per category. ToDictionary throws on a
           // repeated category Id, and the catch reports that as Failed.
-          SettingsHolder.SaveDiabledParametersByCategory(
+          SettingsHolder.SaveDisabledParametersByCategory(
             settingsWindowViewModel.CategoriesSettings.ToDictionary(k => k.Id,
               v => v.CategoryParameters.Where(p => p.IsChanged).ToList()), doc.Settings.Categories);
 

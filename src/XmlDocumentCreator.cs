@@ -463,10 +463,10 @@ namespace Valbevel.RalraVia
                 var typeId = element.get_Parameter(BuiltInParameter.ELEM_TYPE_PARAM);
                 if (typeId != null)
                 {
-                    var typeIdessValue = typeId.AsElementId();
-                    if (typeIdessValue != ElementId.InvalidElementId)
+                    var typeIdValue = typeId.AsElementId();
+                    if (typeIdValue != ElementId.InvalidElementId)
                     {
-                        var elType = element.Document.GetElement(typeIdessValue);
+                        var elType = element.Document.GetElement(typeIdValue);
                         if (elType != null)
                         {
                             foreach (Parameter par in elType.Parameters)
@@ -1371,31 +1371,31 @@ namespace Valbevel.RalraVia
         /// Writes each cost component rounded to two decimals, omitting components that are zero or
         /// negative.
         /// </summary>
-        private static void AddCostsInfoToXmlNode(CostInfo costs, XmlNode xmlnNode)
+        private static void AddCostsInfoToXmlNode(CostInfo costs, XmlNode xmlNode)
         {
             if (costs.Direct > 0.0)
             {
-                xmlnNode.AddAttribute("CostDirect", Math.Round(costs.Direct, 2));
+                xmlNode.AddAttribute("CostDirect", Math.Round(costs.Direct, 2));
             }
 
             if (costs.Salary > 0.0)
             {
-                xmlnNode.AddAttribute("CostSalary", Math.Round(costs.Salary, 2));
+                xmlNode.AddAttribute("CostSalary", Math.Round(costs.Salary, 2));
             }
 
             if (costs.Machine > 0.0)
             {
-                xmlnNode.AddAttribute("CostMachine", Math.Round(costs.Machine, 2));
+                xmlNode.AddAttribute("CostMachine", Math.Round(costs.Machine, 2));
             }
 
             if (costs.Machinist > 0.0)
             {
-                xmlnNode.AddAttribute("CostMachinist", Math.Round(costs.Machinist, 2));
+                xmlNode.AddAttribute("CostMachinist", Math.Round(costs.Machinist, 2));
             }
 
             if (costs.Material > 0.0)
             {
-                xmlnNode.AddAttribute("CostMaterial", Math.Round(costs.Material, 2));
+                xmlNode.AddAttribute("CostMaterial", Math.Round(costs.Material, 2));
             }
         }
 

@@ -253,13 +253,13 @@ namespace Valbevel.RalraVia
                         }
                         else if (normsElement.HasEstimateNo || normsElement.HasColors)
                         {
-                            // With no stored entry, element1?.EstimateNo is null, and the incoming
-                            // EstimateNo is at least string.Empty, so the first test is true and
-                            // the || stops before element1.Colors is read; e.g. stored null versus
-                            // incoming "" writes the entity.
-                            NormsElement element1 = element.GetNormsElement();
-                            if (element1?.EstimateNo != normsElement.EstimateNo
-                                || element1.Colors != normsElement.Colors)
+                            // With no stored entry, normsStoredElement?.EstimateNo is null, and
+                            // the incoming EstimateNo is at least string.Empty, so the first test
+                            // is true and the || stops before normsStoredElement.Colors is read;
+                            // e.g. stored null versus incoming "" writes the entity.
+                            NormsElement normsStoredElement = element.GetNormsElement();
+                            if (normsStoredElement?.EstimateNo != normsElement.EstimateNo
+                                || normsStoredElement.Colors != normsElement.Colors)
                             {
                                 // The whole stored entity is replaced by one built from the
                                 // incoming object, which on this route carries no norms and no
@@ -518,7 +518,7 @@ namespace Valbevel.RalraVia
                 }
 
                 // The break below leaves only the current layer; later layers are still compared,
-                // but SetElemetnAsUpdated writes the flag at most once because it skips elements
+                // but SetElementAsUpdated writes the flag at most once because it skips elements
                 // already marked.
                 if (!found && normsElement.HasLayers)
                 {
@@ -566,7 +566,7 @@ namespace Valbevel.RalraVia
 
                 if (nParamValue != revitParamValue)
                 {
-                    cond = SetElemetnAsUpdated(element);
+                    cond = SetElementAsUpdated(element);
                 }
             }
             return cond;
@@ -581,7 +581,7 @@ namespace Valbevel.RalraVia
             if (cond)
             {
                 cond = !param.Value.Equals(revitParamValue, StringComparison.CurrentCultureIgnoreCase)
-                    && SetElemetnAsUpdated(element);
+                    && SetElementAsUpdated(element);
             }
             return cond;
         }
@@ -592,7 +592,7 @@ namespace Valbevel.RalraVia
         /// entry or is already flagged; this is what keeps repeated differences from rewriting the
         /// same element.
         /// </summary>
-        private bool SetElemetnAsUpdated(Element element)
+        private bool SetElementAsUpdated(Element element)
         {
             bool result = false;
             NormsElement normsElement = element.GetNormsElement();

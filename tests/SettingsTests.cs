@@ -57,7 +57,7 @@ namespace Valbevel.RalraVia.Tests
             using (var model = new TestModel())
             {
                 var mark = new ParameterEnableSettings("Марка", true) { IsEnabled = false };
-                SettingsHolder.SaveDiabledParametersByCategory(
+                SettingsHolder.SaveDisabledParametersByCategory(
                     new Dictionary<BuiltInCategory, List<ParameterEnableSettings>> { { BuiltInCategory.OST_Walls, new List<ParameterEnableSettings> { mark } } },
                     model.Document.Settings.Categories);
 

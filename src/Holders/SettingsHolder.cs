@@ -2,7 +2,7 @@
  * Keeps the add-in's settings for the session: the categories left out of estimates, the MEP
  * systems whose linked elements are exported, whether schedules are uploaded, and the parameters
  * disabled per category. Each value is read from the settings files in the data folder on first
- * use, and SaveSettings / SaveDiabledParametersByCategory write them back through XmlSettings.
+ * use, and SaveSettings / SaveDisabledParametersByCategory write them back through XmlSettings.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -69,7 +69,7 @@ namespace Valbevel.RalraVia.Holders
             xmlDoc.Save(_xmlSettings.GetFileXmlPath());
         }
 
-        public static void SaveDiabledParametersByCategory(
+        public static void SaveDisabledParametersByCategory(
             Dictionary<BuiltInCategory, List<ParameterEnableSettings>> parametersByCategory, Categories revitCategories)
         {
             XmlDocument xmlDoc = _xmlSettings.CreateDisabledParametersXml(parametersByCategory, revitCategories);
