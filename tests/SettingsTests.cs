@@ -92,7 +92,7 @@ namespace Valbevel.RalraVia.Tests
                 Wall wall = model.AddWall(5);
                 model.Application.SharedParametersFilename = "user.txt";
 
-                System.Guid guid = model.Document.CreateNewProjectParameterT("Guid", BuiltInParameterGroup.PG_DATA);
+                System.Guid guid = model.Document.CreateNewProjectParameterGuid("Guid", BuiltInParameterGroup.PG_DATA);
 
                 model.Run(() => wall.get_Parameter(guid).Set(wall.UniqueId));
                 Assert.AreEqual(wall.UniqueId, wall.get_Parameter(guid).AsString());

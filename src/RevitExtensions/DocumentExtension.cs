@@ -195,7 +195,7 @@ namespace Valbevel.RalraVia.RevitExtensions
         /// <summary>
         /// Same as CreateNewProjectParameter, giving only the new parameter's GUID.
         /// </summary>
-        public static Guid CreateNewProjectParameterT(this Document doc, string name, BuiltInParameterGroup group) =>
+        public static Guid CreateNewProjectParameterGuid(this Document doc, string name, BuiltInParameterGroup group) =>
             doc.CreateNewProjectParameter(name, group).GUID;
 
         private static Element Holder(Document doc) => doc.ProjectInformation;

@@ -35,7 +35,7 @@ namespace Valbevel.RalraVia.XmlInterop
                 tg.Start();
                 try
                 {
-                    var paramGuid = doc.CreateNewProjectParameterT(
+                    var paramGuid = doc.CreateNewProjectParameterGuid(
                         "Guid",
                         BuiltInParameterGroup.PG_DATA);
 
