@@ -240,8 +240,6 @@ namespace Valbevel.RalraVia
 
             if (idoc == null)
                 return;
-
-            var doc = idoc.Document;
         }
 
         //Метод для деинициализации (завершения работы). Выполняется при закрытии програмы
@@ -456,8 +454,6 @@ namespace Valbevel.RalraVia
 
                 if (needReexport)
                 {
-                    var lastExportDate = revitDoc.GetLastExportDate();
-
                     var changedElements = elements.Where(elem =>
                     {
                         var normsElem = elem.GetNormsElement();

@@ -104,7 +104,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uidoc = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uidoc?.Document;
 
             var resourceManager = new System.Resources.ResourceManager(GetType());
@@ -168,7 +167,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uidoc = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uidoc?.Document;
 
             var resourceManager = new ResourceManager(GetType());
@@ -210,7 +208,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uidoc = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uidoc?.Document;
 
             // The selection is checked before the try block, so an empty selection returns before

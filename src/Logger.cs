@@ -183,8 +183,7 @@ namespace Valbevel.RalraVia
 
             // The registry value is treated as a file path: the log folder is a "log" subfolder of
             // the directory that contains it.
-            string path = Path.Combine(Path.GetDirectoryName(loadPath), "log");
-            return path;
+            return Path.Combine(Path.GetDirectoryName(loadPath), "log");
         }
     }
 }

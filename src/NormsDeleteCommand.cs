@@ -29,7 +29,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uiDocument = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uiDocument?.Document;
             // Set only on the dialog path; when true, the loop below deletes whole storage
             // entities and the model-wide settings are reset afterwards.

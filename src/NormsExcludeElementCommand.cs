@@ -42,7 +42,6 @@ namespace Valbevel.RalraVia
                 return Result.Cancelled;
             }
 
-            var application = uiApplication?.Application;
             var revitDoc = uiDocument?.Document;
 
             var resourceManager = new ResourceManager(GetType());

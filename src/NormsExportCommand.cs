@@ -22,7 +22,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uiDocument = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uiDocument?.Document;
             // The check covers the whole model, so an empty or norm-free selection still passes
             // it.

@@ -20,11 +20,6 @@ namespace Valbevel.RalraVia
   {
     Result IExternalCommand.Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
-      UIApplication uiApp = commandData?.Application;
-      UIDocument uiDoc = uiApp?.ActiveUIDocument;
-      Application app = uiApp?.Application;
-      Document doc = uiDoc?.Document;
-
       ResourceManager resources = new ResourceManager(GetType());
       try
       {

@@ -30,7 +30,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uiDocument = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uiDocument?.Document;
             // Returns Cancelled before any selection or dialog work when
             // NormsSetter.IsRunProcModuleSetNorms reports true.

@@ -28,7 +28,6 @@ namespace Valbevel.RalraVia
     {
       UIApplication uiApp = commandData?.Application;
       UIDocument uiDoc = uiApp?.ActiveUIDocument;
-      Application app = uiApp?.Application;
       Document doc = uiDoc?.Document;
 
       ExclusiveLock excLock = new ExclusiveLock();

@@ -62,7 +62,6 @@ namespace Valbevel.RalraVia
                 return;
 
             var document = data.GetDocument();
-            var application = document.Application;
 
             // Entities written here become part of the same transaction as the edit that triggered
             // the updater.

@@ -22,7 +22,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uidoc = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uidoc?.Document;
 
             var resourceManager = new System.Resources.ResourceManager(GetType());

@@ -29,7 +29,6 @@ namespace Valbevel.RalraVia
         {
             UIApplication uiApp = commandData?.Application;
             UIDocument uiDoc = uiApp?.ActiveUIDocument;
-            Autodesk.Revit.ApplicationServices.Application app = uiApp?.Application;
             Document doc = uiDoc?.Document;
 
             if (NormsSetter.IsRunProcModuleSetNorms())

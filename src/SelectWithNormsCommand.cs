@@ -19,8 +19,6 @@ namespace Valbevel.RalraVia
     {
       UIApplication uiApp = commandData?.Application;
       UIDocument uiDoc = uiApp?.ActiveUIDocument;
-      var app = uiApp?.Application;
-      Document doc = uiDoc?.Document;
 
       ResourceManager resources = new ResourceManager(GetType());
       try

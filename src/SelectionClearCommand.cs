@@ -18,8 +18,6 @@ namespace Valbevel.RalraVia
     {
       var uiApp = commandData?.Application;
       var uiDoc = uiApp?.ActiveUIDocument;
-      var app = uiApp?.Application;
-      var doc = uiDoc?.Document;
 
       ResourceManager resources = new ResourceManager(GetType());
       try

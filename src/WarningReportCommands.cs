@@ -22,11 +22,6 @@ namespace Valbevel.RalraVia
         /// </summary>
         Result IExternalCommand.Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            var uiApplication = commandData?.Application;
-            var uidoc = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
-            var doc = uidoc?.Document;
-
             var resourceManager = new ResourceManager(GetType());
             try {
                 RunHelp();
@@ -62,7 +57,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uidoc = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uidoc?.Document;
 
             var resourceManager = new ResourceManager(GetType());
@@ -92,7 +86,6 @@ namespace Valbevel.RalraVia
         {
             var uiApplication = commandData?.Application;
             var uidoc = uiApplication?.ActiveUIDocument;
-            var application = uiApplication?.Application;
             var doc = uidoc?.Document;
 
             var resourceManager = new ResourceManager(GetType());

@@ -118,7 +118,7 @@ namespace Valbevel.RalraVia
         {
             // Every MepSystems value starts as false, so the result holds all members even when
             // the file lists only some systems or none.
-            var res = ((MepSystems[]) Enum.GetValues(typeof(MepSystems))).Cast<MepSystems>()
+            var res = ((MepSystems[]) Enum.GetValues(typeof(MepSystems)))
                 .ToDictionary(val => val, val => false);
 
             if (xmlDoc == null) return res;

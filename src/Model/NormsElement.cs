@@ -231,28 +231,28 @@ namespace Valbevel.RalraVia.Model
             Field field = schema.GetField("ParentElementId");
             entity.Set(field, ParentElementId);
             
-            var normSchema = NormModel.GetOrCreateSchema();
+            NormModel.GetOrCreateSchema();
             if (Norms != null)
             {
                 Field fieldNorms = schema.GetField("Norms");
                 entity.Set<IList<Entity>>(fieldNorms, Norms.Select(e => e.CreateExtensibleStorage()).ToList());
             }
 
-            var paramSchema = NormsParameter.GetOrCreateSchema();
+            NormsParameter.GetOrCreateSchema();
             if (Params != null)
             {
                 Field fieldParams = schema.GetField("Params");
                 entity.Set<IList<Entity>>(fieldParams, Params.Select(e => e.CreateExtensibleStorage()).ToList());
             }
 
-            var stringParamSchema = NormsStringParameter.GetOrCreateSchema();
+            NormsStringParameter.GetOrCreateSchema();
             if (StringParams != null)
             {
                 Field fieldStringParams = schema.GetField("StringParams");
                 entity.Set<IList<Entity>>(fieldStringParams, StringParams.Select(e => e.CreateExtensibleStorage()).ToList());
             }
 
-            var elementLayerSchema = NormsElementLayer.GetOrCreateSchema();
+            NormsElementLayer.GetOrCreateSchema();
             if (Layers != null)
             {
                 Field fieldLayers = schema.GetField("Layers");
