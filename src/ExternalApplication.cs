@@ -77,7 +77,7 @@ namespace Valbevel.RalraVia
         /// Read once in OnStartup. While it is true, UpdateUI returns at once, so the warning panel
         /// stays hidden as ContextWarningPanel left it.
         /// </summary>
-        private static bool _isAutonomusMode;
+        private static bool _isAutonomousMode;
 
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace Valbevel.RalraVia
             // Обработчик на простое ревита
             uic_app.Idling += OnApplicationIdling;
             //Проверяем, является ли ревит автономным
-            _isAutonomusMode = RegistryTools.IsAutonomusMode();
+            _isAutonomousMode = RegistryTools.IsAutonomousMode();
             // Объект для отслеживания выделенных объектов винды и взаимодействия с приложением (добавление вкладок и событий)
             _selectionChangedWatcher = new SelectionChangedWatcher(uic_app);
             _selectionChangedWatcher.SelectionChanged += SelectionChangedWatcher_SelectionChanged;
@@ -421,7 +421,7 @@ namespace Valbevel.RalraVia
                 return;
 
             // In autonomous mode the warning panels are never recalculated.
-            if (_isAutonomusMode)
+            if (_isAutonomousMode)
                 return;
 
             // Scans every norms element in the document, which is why UpdateUI runs only on tab

@@ -103,7 +103,7 @@ namespace Valbevel.RalraVia.Utils
             }
 
             string workDir = Path.GetDirectoryName(pathServer);
-            if (IsAutonomusMode(pathServer))
+            if (IsAutonomousMode(pathServer))
             {
                 return workDir;
             }
@@ -126,7 +126,7 @@ namespace Valbevel.RalraVia.Utils
         /// <summary>
         /// Проверяет, находится ли программа в автономном режиме.
         /// </summary>
-        public static bool IsAutonomusMode()
+        public static bool IsAutonomousMode()
         {
             var pathServer = GetServerPathFromRegistry();
             if (string.IsNullOrEmpty(pathServer))
@@ -134,13 +134,13 @@ namespace Valbevel.RalraVia.Utils
                 return false;
             }
 
-            return IsAutonomusMode(pathServer);
+            return IsAutonomousMode(pathServer);
         }
 
         /// <summary>
         /// Проверяет, находится ли программа в автономном режиме.
         /// </summary>
-        private static bool IsAutonomusMode(string pathServer)
+        private static bool IsAutonomousMode(string pathServer)
         {
             if (string.IsNullOrEmpty(pathServer))
             {

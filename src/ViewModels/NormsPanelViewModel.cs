@@ -42,7 +42,7 @@ namespace Valbevel.RalraVia.ViewModels
         /// Read once from the registry at construction, so a later registry change has no effect on
         /// this instance.
         /// </summary>
-        private readonly bool _isAutonomusMode;
+        private readonly bool _isAutonomousMode;
         public string _estimateNo;
 
         public ICommand ChangeNormsCommand { get; private set; }
@@ -53,7 +53,7 @@ namespace Valbevel.RalraVia.ViewModels
             _layersNorms = new ObservableCollection<NormsProxyViewModel>();
             _exEvent = ExternalEvent.Create(_exEventHandler);
             _paramChangedEvent = ExternalEvent.Create(_paramChangedEventHandler);
-            _isAutonomusMode = RegistryTools.IsAutonomusMode();
+            _isAutonomousMode = RegistryTools.IsAutonomousMode();
 
             ChangeNormsCommand = new RelayCommand(OnChangeNormsCommand, CanChangeNorms);
         }
@@ -287,7 +287,7 @@ namespace Valbevel.RalraVia.ViewModels
 
         private bool CanChangeNorms()
         {
-            return !_isAutonomusMode;
+            return !_isAutonomousMode;
         }
 
         /// <summary>
