@@ -451,7 +451,7 @@ namespace Valbevel.RalraVia
 
             if (nodeDocument != null)
             {
-                IEnumerable<KeyValuePair<string, XmlDocumentStatus?>> documentStatuses = EnumExtention.GetKeyPairValue<XmlDocumentStatus>();
+                IEnumerable<KeyValuePair<string, XmlDocumentStatus?>> documentStatuses = EnumExtension.GetKeyPairValue<XmlDocumentStatus>();
                 string sStatus = XmlExtensions.GetAttributeValue(nodeDocument, attStatusName);
                 // Keys are matched with ==, so case must match exactly; with no match
                 // FirstOrDefault returns the default pair whose Value is null, which never equals

@@ -5,7 +5,7 @@ using System.Reflection;
 
 namespace Valbevel.RalraVia.Utils
 {
-    public static class EnumExtention
+    public static class EnumExtension
     {
         public static string GetDescription(this Enum enumObj)
         {
