@@ -256,7 +256,7 @@ namespace Valbevel.RalraVia.Utils
             // 40 elements are upgraded directly with no dialog.
             if (_currentCollector.Count() > _thresholdStepsCount)
             {
-                //show waitting dialog
+                //show waiting dialog
                 ProgressDialog progressDialog = new ProgressDialog();
                 progressDialog.Title = "Обновление схем сметных норм";
                 progressDialog.CurrentProcess = "Начинаем обновление...";
@@ -269,7 +269,7 @@ namespace Valbevel.RalraVia.Utils
 
             }
 
-            //there's no need to show waitting dialog
+            //there's no need to show waiting dialog
             return DoUpgrade(null);
         }
 

@@ -50,7 +50,7 @@ namespace Valbevel.RalraVia.ViewModels
 
             var doc = selectedElements.First().Document;
             _revitCategories = doc.Settings.Categories;
-            _revitElementClassificationKeys = GetClasstificatorValuesFromElements(selectedElements);
+            _revitElementClassificationKeys = GetClassificatorValuesFromElements(selectedElements);
 
             // The setter loads the file immediately, so the categories and element keys assigned
             // above must already be in place.
@@ -254,7 +254,7 @@ namespace Valbevel.RalraVia.ViewModels
         public bool CanApplySelectedItem => this.SelectedItem != null 
             && ((this.SelectedItem.Model.Name == NoClassificationName) || (string.IsNullOrEmpty(this.SelectedItem.Category) == false));
 
-        private List<string> GetClasstificatorValuesFromElements(IEnumerable<Element> elements)
+        private List<string> GetClassificatorValuesFromElements(IEnumerable<Element> elements)
         {
             List<string> classificators = new List<string>();
             if ((elements is null) || (!elements.Any()))

@@ -963,9 +963,9 @@ namespace Valbevel.RalraVia.ViewModels
         {
             // The dialog starts from the current schedule choice.
             var selectSchedulesWindowViewModel = new SelectSchedulesViewModel(_revitDoc, _selectedSchedules);
-            var selectSchedlesWindow = new SelectSchedulesWindow(selectSchedulesWindowViewModel);
+            var selectSchedulesWindow = new SelectSchedulesWindow(selectSchedulesWindowViewModel);
             
-            bool? hasSelection = selectSchedlesWindow.ShowDialog();
+            bool? hasSelection = selectSchedulesWindow.ShowDialog();
             // Only a true result replaces SelectedSchedules. A false or null result leaves both
             // the schedule choice and the element set as they are.
             if (hasSelection == true)

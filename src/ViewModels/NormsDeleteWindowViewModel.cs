@@ -28,7 +28,7 @@ namespace Valbevel.RalraVia.ViewModels
         private ICollection<ElementId> _elementIds;
         private ICollection<ElementId> _filteredElementIds;
         private Dictionary<string, SelectionFilter> _filtersDict;
-        private SelectionMode _filtersSelctionMode;
+        private SelectionMode _filtersSelectionMode;
         /// <summary>
         /// Backing field of NeedToDeleteClassificatorParameter; being public, a write straight to
         /// it does not raise the property's change notification.
@@ -50,7 +50,7 @@ namespace Valbevel.RalraVia.ViewModels
         {
             _revitDoc = revitDoc;
             SelectByFiltersCommand = new RelayCommand(OnSelectByFiltersCommand);
-            DeleteFiltersSelectionCommand = new RelayCommand(OnDeleteFiletrsSelectionCommand, CanDeleteFiltersSelection);
+            DeleteFiltersSelectionCommand = new RelayCommand(OnDeleteFiltersSelectionCommand, CanDeleteFiltersSelection);
             _elementsCache = new Dictionary<SelectionMode, ICollection<ElementId>>
             {
                 { SelectionMode.SelectWith, null }
@@ -135,7 +135,7 @@ namespace Valbevel.RalraVia.ViewModels
                     return noInfo;
                 }
                 StringBuilder sb = new StringBuilder();
-                sb.AppendLine($"Режим: {_filtersSelctionMode.GetDescription()}");
+                sb.AppendLine($"Режим: {_filtersSelectionMode.GetDescription()}");
                 foreach (var filter in _filtersDict)
                 {
                     if (filter.Value.SelectedValue != SelectionFilter.EmptyValue)
@@ -192,12 +192,12 @@ namespace Valbevel.RalraVia.ViewModels
             {
                 this.ElementIds = vm.ElementIds;
                 _filtersDict = vm.FiltersDictionary;
-                _filtersSelctionMode = vm.SelectedSelectionMode;
+                _filtersSelectionMode = vm.SelectedSelectionMode;
                 RaisePropertyChanged(nameof(AppliedFiltersString));
             }
         }
 
-        private void OnDeleteFiletrsSelectionCommand()
+        private void OnDeleteFiltersSelectionCommand()
         {
             if (_filtersDict == null)
             {

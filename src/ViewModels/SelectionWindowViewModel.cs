@@ -37,7 +37,7 @@ namespace Valbevel.RalraVia.ViewModels
         private ICollection<ElementId> _elementIds;
         private ICollection<ElementId> _filteredElementIds;
         private Dictionary<string, SelectionFilter> _filtersDict;
-        private SelectionMode _filtersSelctionMode;
+        private SelectionMode _filtersSelectionMode;
         /// <summary>
         /// One entry per SelectionMode value, each null until that mode's query first runs; the
         /// same instance is shared with every filter window opened.
@@ -48,7 +48,7 @@ namespace Valbevel.RalraVia.ViewModels
         {
             _revitDoc = revitDoc;
             SelectByFiltersCommand = new RelayCommand(OnSelectByFiltersCommand);
-            DeleteFiltersSelectionCommand = new RelayCommand(OnDeleteFiletrsSelectionCommand, CanDeleteFiltersSelection);
+            DeleteFiltersSelectionCommand = new RelayCommand(OnDeleteFiltersSelectionCommand, CanDeleteFiltersSelection);
 
             _elementsCache = new Dictionary<SelectionMode, ICollection<ElementId>>();
             // Adding every enum value up front lets SelectElements index by mode without a
@@ -148,7 +148,7 @@ namespace Valbevel.RalraVia.ViewModels
                     return noInfo;
                 }
                 StringBuilder sb = new StringBuilder();
-                sb.AppendLine($"Режим: {_filtersSelctionMode.GetDescription()}");
+                sb.AppendLine($"Режим: {_filtersSelectionMode.GetDescription()}");
                 foreach (var filter in _filtersDict)
                 {
                     if (filter.Value.SelectedValue != SelectionFilter.EmptyValue)
@@ -190,7 +190,7 @@ namespace Valbevel.RalraVia.ViewModels
             // Reopening after accepted filters resumes their mode; otherwise the current quick
             // mode is offered. Example: quick mode SelectWith with no filters offers SelectWith,
             // while after a run accepted in SelectAll the next opening offers SelectAll.
-            var selectionMode = (_filtersDict != null) ? _filtersSelctionMode : _selectionMode;
+            var selectionMode = (_filtersDict != null) ? _filtersSelectionMode : _selectionMode;
             var vm = new FilterSelectionWindowViewModel(_revitDoc, _elementsCache, selectionMode, _filtersDict);
             var wnd = new FilterSelectionWindow(vm);
             var result = wnd.ShowDialog();
@@ -200,18 +200,18 @@ namespace Valbevel.RalraVia.ViewModels
                 // selection type.
                 this.ElementIds = vm.ElementIds;
                 _filtersDict = vm.FiltersDictionary;
-                _filtersSelctionMode = vm.SelectedSelectionMode;
+                _filtersSelectionMode = vm.SelectedSelectionMode;
                 // Going through the property keeps the quick mode in step with the filter mode;
                 // under quick access this also reloads the quick set for that mode.
-                if (_filtersSelctionMode != _selectionMode)
+                if (_filtersSelectionMode != _selectionMode)
                 {
-                    SelectedSelectionMode = _filtersSelctionMode;
+                    SelectedSelectionMode = _filtersSelectionMode;
                 }
                 RaisePropertyChanged(nameof(AppliedFiltersString));
             }
         }
 
-        private void OnDeleteFiletrsSelectionCommand()
+        private void OnDeleteFiltersSelectionCommand()
         {
             if (_filtersDict == null)
             {

@@ -111,7 +111,7 @@ namespace Valbevel.RalraVia.ViewModels
                     neededToReset.Where(id => revitDoc.GetElement(id).GetNormsElement().HaveChangedParams);
                 // Added elements come from a separate query, not from the reset list. Their Count
                 // is a property, so this list is not re-filtered like the lazy queries above.
-                var addedElemtnIds = SelectionModel.GetAddedElementIds(revitDoc);
+                var addedElementIds = SelectionModel.GetAddedElementIds(revitDoc);
 
                 if (missingNormsElementIds.Count() > 0)
                 {
@@ -153,11 +153,11 @@ namespace Valbevel.RalraVia.ViewModels
                     Warnings.Add(warning);
                 }
 
-                if (addedElemtnIds.Count > 0)
+                if (addedElementIds.Count > 0)
                 {
                     var elems =
                         new ObservableCollection<WarningElement>(
-                            addedElemtnIds.Select(id => new WarningElement(revitDoc.GetElement(id))));
+                            addedElementIds.Select(id => new WarningElement(revitDoc.GetElement(id))));
                     var warning = new WarningViewModel
                     {
                         WarningName = $"Добавлены элементы ({elems.Count})",
