@@ -64,13 +64,13 @@ namespace Valbevel.RalraVia.Utils
                     exitViewModeButton = button;
             }
 
-            HandOn(normsPanelButton, warningPanel, changeWarning, reexportWarning, modePanel, exitViewModeButton);
+            PassRibbonItemsToApplication(normsPanelButton, warningPanel, changeWarning, reexportWarning, modePanel, exitViewModeButton);
         }
 
         /// <summary>
         /// Gives ExternalApplication the panels and buttons it shows, hides and relabels.
         /// </summary>
-        private static void HandOn(PushButton normsPanelButton, RibbonPanel warningPanel, PulldownButton changeWarning,
+        private static void PassRibbonItemsToApplication(PushButton normsPanelButton, RibbonPanel warningPanel, PulldownButton changeWarning,
             PulldownButton reexportWarning, RibbonPanel modePanel, PushButton exitViewModeButton)
         {
             ExternalApplication.NormsPanelButton = normsPanelButton;
