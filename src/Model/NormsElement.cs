@@ -610,17 +610,17 @@ namespace Valbevel.RalraVia.Model
         /// </summary>
         public List<string> GetAllParamNamesFromFormula()
         {
-            List<string> al = new List<string>();
+            List<string> paramNames = new List<string>();
             foreach (NormModel norm in Norms)
             {
                 foreach (string param in FindParamsInFormula(norm.Formula))
                 {
                     string[] altParams = param.Remove(param.Length - 1).Remove(0, 1).Split('|');
                     foreach (string pname in altParams) 
-                        al.Add(pname);
+                        paramNames.Add(pname);
                 }
             }
-            return al;
+            return paramNames;
         }
 
         /// <summary>
