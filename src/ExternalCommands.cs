@@ -373,11 +373,10 @@ namespace Valbevel.RalraVia
         /// </summary>
         private static string GetDefaultClassificatorPath()
         {
-            const string path = DefaultClassificationRelativePath;
             var dataPath = Utils.RegistryTools.GetDataPathFromRegistry();
             if (string.IsNullOrEmpty(dataPath))
                 return "Путь к данным программы 5D Смета не найден!";
-            return Path.Combine(dataPath, path);
+            return Path.Combine(dataPath, DefaultClassificationRelativePath);
         }
 
         /// <summary>

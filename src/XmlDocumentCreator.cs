@@ -781,8 +781,7 @@ namespace Valbevel.RalraVia
                     var paramNode = parentNode.AddNode(isMaterial? "Property" : "Parameter");
                     paramNode.AddAttribute("Name", parName);
                     paramNode.AddAttribute("Type", parType);
-                    var value = strVal;
-                    paramNode.AddAttribute("Value", value);
+                    paramNode.AddAttribute("Value", strVal);
                     paramNode.AddAttribute("Unit", unitName);
                     // Material parameters also get the material's properties and quantities; when
                     // no material resolves, the node just created is removed again.

@@ -35,14 +35,13 @@ namespace Valbevel.RalraVia.Utils
         /// </summary>
         public static void BuildUI(UIControlledApplication application, Assembly assembly, Type resourcesType)
         {
-            string tabName = TabName;
-            application.CreateRibbonTab(tabName);
+            application.CreateRibbonTab(TabName);
 
             List<Type> commands = LoadableTypes(assembly)
                 .Where(t => !t.IsAbstract && t.GetInterfaces().Contains(typeof(IExternalCommand)))
                 .OrderBy(t => t.Name).ToList();
 
-            RibbonPanel normsPanel = application.CreateRibbonPanel(tabName, NormsPanelName);
+            RibbonPanel normsPanel = application.CreateRibbonPanel(TabName, NormsPanelName);
             PushButton normsPanelButton = null;
             foreach (Type command in commands.Where(c => !_changeWarningCommands.Concat(_reexportWarningCommands).Concat(_modeCommands).Contains(c.Name)))
             {
@@ -51,11 +50,11 @@ namespace Valbevel.RalraVia.Utils
                     normsPanelButton = button;
             }
 
-            RibbonPanel warningPanel = application.CreateRibbonPanel(tabName, WarningPanelName);
+            RibbonPanel warningPanel = application.CreateRibbonPanel(TabName, WarningPanelName);
             PulldownButton changeWarning = AddPulldown(warningPanel, "ChangeWarning", "Изменения", commands, _changeWarningCommands, assembly);
             PulldownButton reexportWarning = AddPulldown(warningPanel, "ReexportWarning", "Требуется выгрузка", commands, _reexportWarningCommands, assembly);
 
-            RibbonPanel modePanel = application.CreateRibbonPanel(tabName, ModePanelName);
+            RibbonPanel modePanel = application.CreateRibbonPanel(TabName, ModePanelName);
             PushButton exitViewModeButton = null;
             foreach (Type command in commands.Where(c => _modeCommands.Contains(c.Name)))
             {
