@@ -14,10 +14,10 @@ namespace Valbevel.RalraVia.Utils
                 return;
             }
 
-            var handler = process.MainWindowHandle;
-            var windowHelper = new WindowInteropHelper(window)
+            var handle = process.MainWindowHandle;
+            new WindowInteropHelper(window)
             {
-                Owner = handler
+                Owner = handle
             };
         }
     }
